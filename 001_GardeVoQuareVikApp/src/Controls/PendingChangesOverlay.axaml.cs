@@ -1,0 +1,12 @@
+namespace GardeVo.QuareVik.App.Controls;
+
+public partial class PendingChangesOverlay : UserControl
+{
+    /// <summary>
+    /// The code-behind only loads the markup and adds no behaviour of its own.
+    /// </summary>
+    public PendingChangesOverlay()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,63 @@
+namespace GardeVo.QuareVik.Export;
+
+public sealed record ReportPdfDocument(
+    string Title,
+    string Subtitle,
+    IReadOnlyList<string> SummaryLines,
+    IReadOnlyList<ReportPdfSection> Sections);
+
+public sealed class ReportPdfExportService
+{
+    /// <summary>
+    /// Lays out title, subtitle, generation time, summary lines and then each section in order as
+    /// plain wrapped text lines.
+    /// </summary>
+    public Task ExportAsync(ReportPdfDocument document, Stream destination, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        ArgumentNullException.ThrowIfNull(destination);
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var pdf = new SimplePdfDocument();
+        pdf.AddLine(document.Title, 18, bold: true);
+        if (!string.IsNullOrWhiteSpace(document.Subtitle))
+        {
+            pdf.AddWrappedLine(document.Subtitle, 9, 110);
+        }
+
+        // Uses local time at export, so the same data exported twice gives different output.
+        pdf.AddLine($"Generated: {DateTimeOffset.Now:yyyy-MM-dd HH:mm}", 8);
+        pdf.AddGap(8);
+
+        foreach (var line in document.SummaryLines)
+        {
+            pdf.AddWrappedLine(line, 10, 105);
+        }
+
+        foreach (var section in document.Sections)
+        {
+            pdf.AddGap(10);
+            pdf.AddLine(section.Title, 12, bold: true);
+            pdf.AddWrappedLine(string.Join(" | ", section.Headers), 8, 110, bold: true);
+            if (section.Rows.Count == 0)
+            {
+                pdf.AddLine("No rows.", 8);
+            }
+            else
+            {
+                foreach (var row in section.Rows)
+                {
+                    // Cells follow the section header order; a missing or null value becomes
+                    // empty, keeping the columns lined up with the header line.
+                    var values = section.Headers.Select(header => row.GetValueOrDefault(header) ?? "");
+                    pdf.AddWrappedLine(string.Join(" | ", values), 8, 110);
+                }
+            }
+        }
+
+        pdf.AddGap(12);
+        pdf.AddLine("Generated from Xero XML backup by QuareVik Backapp.", 7, italic: true);
+
+        return pdf.WriteAsync(destination, cancellationToken);
+    }
+}
