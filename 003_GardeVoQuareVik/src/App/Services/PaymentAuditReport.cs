@@ -21,6 +21,8 @@ public sealed record PaymentAuditRow(
 
 /// <summary>
 /// Records the Payment Audit screen result after filters are applied.
+/// FilteredPayments and FilteredAmount describe the rows after filtering, while TotalPayments
+/// counts every payment before it.
 /// </summary>
 /// <param name="TotalPayments">The total number of payment rows found in the loaded report.</param>
 /// <param name="FilteredPayments">The number of rows remaining after filters are applied.</param>
