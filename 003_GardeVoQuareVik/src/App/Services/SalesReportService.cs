@@ -10,6 +10,9 @@ namespace GardeVo.QuareVik.App.Services;
 public sealed class SalesReportService
 {
 	// Sales comes from sales invoices (ACCREC) in one of these statuses.
+	/// <summary>
+	/// Statuses an invoice may carry and still count as a sale, compared case-insensitively.
+	/// </summary>
 	private static readonly HashSet<string> DefaultSalesStatuses = new(StringComparer.OrdinalIgnoreCase)
 	{
 		"DRAFT",
@@ -34,6 +37,8 @@ public sealed class SalesReportService
 				continue;
 
 			// Treat a missing status as included.
+			// Blank status is kept; any other status outside the default set drops the invoice.
+			// Upper-casing is redundant with the ignore-case set but harmless.
 			var status = Value(row, "Status").ToUpperInvariant();
 			if(status.Length > 0 && !DefaultSalesStatuses.Contains(status))
 				continue;
@@ -62,6 +67,8 @@ public sealed class SalesReportService
 			// Keep every matching invoice as a contributing record so rows can be audit-traced.
 			if(!customers.TryGetValue(contactKey, out var current))
 			{
+				// The first invoice fixes the customer's name; later invoices with another name
+				// for the same id do not change it.
 				current = new(
 					contactId,
 					contactName,
@@ -107,10 +114,12 @@ public sealed class SalesReportService
 		// Map contact IDs to display names for invoice rows that only have IDs.
 		foreach(var row in contacts.Rows)
 		{
+			// The first non-blank id column wins.
 			// When two contacts share an ID, the later row's name overwrites the earlier one.
 			var id = FirstValue(row, ["XeroId", "ContactID", "Id"]);
 			var name = FirstValue(row, ["Name", "ContactName"]);
 
+			// Falls back to first and last name when no full name is given.
 			if(string.IsNullOrWhiteSpace(name))
 				name = string.Join(' ', new[]
 					{
