@@ -192,6 +192,10 @@ public sealed class PaymentPerformanceService
         return lookup;
     }
 
+    /// <summary>
+    /// Thresholds are checked from strictest to loosest; e.g. 3 days late at 80% on time fails
+    /// Excellent and returns Good.
+    /// </summary>
     private static string CalculateRating(double avgDaysLate, double onTimePercent)
     {
         // The checks run from strictest to loosest, so the first match wins. An average of 5 days
@@ -228,6 +232,10 @@ public sealed class PaymentPerformanceService
         };
     }
 
+    /// <summary>
+    /// Floor rounds partial days down; paying 36 hours after the due date gives 1, while 12 hours
+    /// before it gives -1.
+    /// </summary>
     private static int DaysBetween(DateTimeOffset from, DateTimeOffset to)
     {
         // Subtracting DateTimeOffset values compares instants across offsets. Floor rounds toward
@@ -236,6 +244,10 @@ public sealed class PaymentPerformanceService
         return (int)Math.Floor((to - from).TotalDays);
     }
 
+    /// <summary>
+    /// Strings without an offset are read as local time, and anything unparseable or empty yields
+    /// null rather than throwing.
+    /// </summary>
     private static DateTimeOffset? ParseDate(string? value)
     {
         // A value without an offset takes the local offset. A blank or unparseable value gives
@@ -245,6 +257,9 @@ public sealed class PaymentPerformanceService
             : null;
     }
 
+    /// <summary>
+    /// Unparseable or empty amounts count as zero, so they add nothing to totals.
+    /// </summary>
     private static decimal ParseDecimal(string? value)
     {
         // Any allows currency symbols, thousands separators and parentheses. Anything unparseable
@@ -302,6 +317,7 @@ public sealed class PaymentPerformanceService
         {
             var avgDaysToPay = DaysToPay.Count == 0 ? 0 : DaysToPay.Average();
             var avgDaysLate = DaysLateEarly.Count == 0 ? 0 : DaysLateEarly.Average();
+            // Paying on or before the due date counts as on time: zero or negative days late.
             var onTime = DaysLateEarly.Count(days => days <= 0);
             // Paid invoices with no due date count as 100% on time. A customer with nothing paid
             // gets 0%, which always rates Poor.
