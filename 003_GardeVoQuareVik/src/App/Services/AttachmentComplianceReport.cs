@@ -70,11 +70,11 @@ public sealed class AttachmentComplianceReportService
 
 			attachments.Add(new AttachmentComplianceAttachment(
 				FileName: FirstValue(row, "FileName", "Name"),
-				ContentType: FirstValue(row, "MimeType", "ContentType"),
+				MimeType: FirstValue(row, "MimeType", "ContentType"),
 				ContentLength: ParseLong(FirstValue(row, "ContentLength", "Size")),
-				AttachmentId: attachmentId,
+				XeroId: attachmentId,
 				ParentDate: FirstValue(row, "ParentDate"),
-				Downloaded: !string.IsNullOrWhiteSpace(localPath),
+				IsLinked: !string.IsNullOrWhiteSpace(localPath),
 				LocalPath: localPath));
 		}
 
