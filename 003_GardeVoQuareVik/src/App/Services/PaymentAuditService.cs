@@ -49,8 +49,9 @@ public sealed class PaymentAuditService
                 FirstValue(item.Row, "UpdatedDateUTC", "UpdatedDateUtc")))
             .ToList();
 
-        // Amounts that fail invariant parsing count as zero, so "12,50" adds nothing while
-        // "1,250.00" adds 1250.
+        // Amounts that fail invariant parsing count as zero, so "n/a" adds nothing while
+        // "1,250.00" adds 1250. Commas are read as thousands separators wherever they stand, so
+        // "12,50" also adds 1250.
         var totalAmount = rows.Sum(row => ParseDecimal(row.Amount));
 
         return new PaymentAuditReport(
