@@ -6,6 +6,36 @@ public sealed record ReportPdfDocument(
     IReadOnlyList<string> SummaryLines,
     IReadOnlyList<ReportPdfSection> Sections);
 
+/// <summary>
+/// One titled table of a report. Each row maps a header to its cell text, and cells are printed in
+/// header order. The constructor takes camel-case names so callers may pass them as named
+/// arguments (title:, headers:, rows:).
+/// </summary>
+public sealed record ReportPdfSection
+{
+    public ReportPdfSection(
+        string title,
+        IReadOnlyList<string> headers,
+        IReadOnlyList<IReadOnlyDictionary<string, string>> rows)
+    {
+        Title = title;
+        Headers = headers;
+        Rows = rows;
+    }
+
+    public string Title { get; init; }
+
+    public IReadOnlyList<string> Headers { get; init; }
+
+    public IReadOnlyList<IReadOnlyDictionary<string, string>> Rows { get; init; }
+
+    /// <summary>
+    /// Headers whose cells hold numbers. The PDF layout ignores it; spreadsheet exports can use it
+    /// to write those cells as numbers.
+    /// </summary>
+    public IReadOnlySet<string> NumericColumns { get; init; } = new HashSet<string>(StringComparer.Ordinal);
+}
+
 public sealed class ReportPdfExportService
 {
     /// <summary>
