@@ -87,7 +87,16 @@ public sealed class EncryptedWorkspaceStore :
                 ex);
         }
 
-        await store.ValidateSchemaAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await store.ValidateSchemaAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A refused workspace must not keep the file open.
+            await store.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         return store;
     }
@@ -138,6 +147,14 @@ public sealed class EncryptedWorkspaceStore :
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
 
+        // The value column is NOT NULL, so a null value removes the setting and GetSettingAsync
+        // then returns null.
+        if (value is null)
+        {
+            await RemoveSettingAsync(key, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         // Settings share app_kv with the metadata and report rows. The "setting." prefix keeps a
         // user key such as "metadata" from reaching the "workspace.metadata" row.
         await UpsertSingletonAsync($"setting.{key}", value, cancellationToken).ConfigureAwait(false);
@@ -178,7 +195,10 @@ public sealed class EncryptedWorkspaceStore :
         {
             DataSource = databasePath,
             Mode = SqliteOpenMode.ReadWriteCreate,
-            Password = passphrase
+            Password = passphrase,
+            // Without this, Dispose only returns the connection to the pool and the file stays
+            // open, so a deleted and recreated workspace at the same path hits the old file.
+            Pooling = false
         };
 
         var connection = new SqliteConnection(builder.ToString());
