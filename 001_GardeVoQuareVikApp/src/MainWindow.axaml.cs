@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Media;
 
 namespace GardeVo.QuareVik.App;
 
@@ -14,4 +15,21 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
     }
+
+    /// <summary>
+    /// Launch timings that App's launch profile reads.
+    /// </summary>
+    public WindowPerformanceMetrics PerformanceMetrics { get; } = new();
+
+    public override void Render(DrawingContext context)
+    {
+        base.Render(context);
+        PerformanceMetrics.FirstPaintCompletedAt ??= DateTimeOffset.Now;
+    }
+}
+
+public sealed class WindowPerformanceMetrics
+{
+    /// <summary>Set once, when the window first renders.</summary>
+    public DateTimeOffset? FirstPaintCompletedAt { get; internal set; }
 }
