@@ -1,0 +1,1 @@
+UpdateServerStub.UpdateServer.Create(args).Run();
