@@ -1,0 +1,1 @@
+HelpServerStub.HelpServer.Create(args).Run();
