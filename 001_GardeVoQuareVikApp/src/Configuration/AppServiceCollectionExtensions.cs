@@ -1,4 +1,6 @@
+using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.App.ViewModels;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -32,6 +34,7 @@ public static class AppServiceCollectionExtensions
 
     public static IServiceCollection AddQuareVikApp(this IServiceCollection services)
     {
+        services.AddSingleton<INarrativeAiStoryService>(provider => new NarrativeAiStoryService(provider.GetRequiredService<IConfiguration>()));
         services.AddSingleton<MainWindowViewModel>();
         return services;
     }

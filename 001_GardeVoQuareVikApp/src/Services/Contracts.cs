@@ -3,11 +3,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using GardeVo.QuareVik.Core.Domain;
-using GardeVo.QuareVik.Core.Operations;
-using GardeVo.QuareVik.Core.Security;
 using GardeVo.QuareVik.Export;
-using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
 using GardeVo.QuareVik.Storage;
 using Duende.IdentityModel.OidcClient;
@@ -29,8 +25,9 @@ public sealed record GardeVoEvidenceExportRequest(
     string CorrelationId);
 
 /// <summary>
-/// AttachmentId and XeroOrganisationId are nullable here although the request always names an
-/// attachment.
+/// One export job. AttachmentId and XeroOrganisationId are nullable here although the request
+/// always names an attachment. WindowStartCursor may be null, but WindowEndCursor is always
+/// required.
 /// </summary>
 public sealed record GardeVoEvidenceExportJob(
     Guid JobId,
@@ -40,7 +37,7 @@ public sealed record GardeVoEvidenceExportJob(
     GardeVoEvidenceExportMode Mode,
     string CorrelationId,
     string? WindowStartCursor,
-    string? WindowEndCursor,
+    string WindowEndCursor,
     GardeVoEvidenceSelectionBasis SelectionBasis,
     string ArtifactHash,
     string FileName,
@@ -48,6 +45,8 @@ public sealed record GardeVoEvidenceExportJob(
     IReadOnlyList<string> Warnings);
 
 /// <summary>
+/// A downloaded import package. It keeps both the zip path and the extracted directory, alongside
+/// the manifest text.
 /// Job and organisation come from Export, while ArtifactHash and Warnings are held again here, so
 /// this hash can be checked against Export.ArtifactHash.
 /// </summary>

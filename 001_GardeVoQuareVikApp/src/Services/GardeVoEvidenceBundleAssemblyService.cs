@@ -2,8 +2,6 @@ using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using GardeVo.QuareVik.Export.Model;
-using GardeVo.QuareVik.Reports.Model;
 
 namespace GardeVo.QuareVik.App.Services;
 

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using GardeVo.QuareVik.Export.Model;
 
 namespace GardeVo.QuareVik.App.Services;
 
@@ -16,4 +15,6 @@ public enum GardeVoExportJobStatus
 	Completed = 4,
 	Failed = 5,
 	Cancelled = 6,
+	Queued = 7,
+	Packaging = 8,
 }

@@ -2,6 +2,8 @@ namespace GardeVo.QuareVik.App.ViewModels;
 
 /// <summary>
 /// Record of one import; Warnings may be empty but the shown code sets no default for it.
+/// SourceInstanceId and SourceApiBaseUrl name the GardeVo server the pack came from; receipts
+/// saved before they existed read back as null.
 /// </summary>
 public sealed record GardeVoImportReceipt(
     int GardeVoOrganisationId,
@@ -18,5 +20,7 @@ public sealed record GardeVoImportReceipt(
     string WindowStartCursor,
     string WindowEndCursor,
     IReadOnlyList<string> Warnings,
-    DateTimeOffset ImportedAtUtc
+    DateTimeOffset ImportedAtUtc,
+    string? SourceInstanceId = null,
+    string? SourceApiBaseUrl = null
 );
