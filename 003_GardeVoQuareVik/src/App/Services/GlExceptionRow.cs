@@ -17,3 +17,17 @@ public sealed record GlExceptionRow(
     string Severity,
     string SourceSection,
     int RowIndex);
+
+/// <summary>
+/// Rows and the severity counts cover the rows passing every filter; CountsByType covers the rows
+/// in the date range before the search and type filters; TotalDetected counts every flagged line.
+/// </summary>
+public sealed record GlExceptionReport(
+    IReadOnlyList<GlExceptionRow> Rows,
+    int TotalDetected,
+    int HighCount,
+    int MediumCount,
+    int InfoCount,
+    IReadOnlyDictionary<string, int> CountsByType);
+
+public sealed record GlExceptionTypeInfo(string Type, string Label);
