@@ -33,6 +33,38 @@ public sealed class AttachmentComplianceReportService
 		"RepeatingInvoices"
 	];
 
+	/// <summary>
+	/// An empty section set means every available section, and a selected section the data does
+	/// not offer adds nothing. Totals and the status list cover every row of those sections; only
+	/// Rows is narrowed by mode ("Missing", "With" or anything else for all), statuses and search.
+	/// linkedFiles maps attachment ids to local files.
+	/// </summary>
+	public AttachmentComplianceReport Build(
+		ReportData reportData,
+		string mode,
+		IReadOnlySet<string> visibleSections,
+		IReadOnlySet<string> selectedStatuses,
+		string searchText,
+		IReadOnlyDictionary<string, string> linkedFiles)
+	{
+		var attachmentIndex = BuildAttachmentIndex(reportData, linkedFiles);
+		var availableSections = DiscoverAvailableSections(reportData, attachmentIndex);
+		var effectiveSections = availableSections
+			.Where(section => visibleSections.Count == 0 || visibleSections.Contains(section))
+			.ToHashSet(StringComparer.Ordinal);
+		var rows = BuildRows(reportData, attachmentIndex, BuildContactLookup(reportData), effectiveSections).ToList();
+
+		return new AttachmentComplianceReport(
+			BuildTotals(rows),
+			FilterRows(rows, mode, selectedStatuses, searchText).ToList(),
+			availableSections,
+			rows.Select(row => row.Status)
+				.Where(status => !string.IsNullOrWhiteSpace(status))
+				.Distinct(StringComparer.Ordinal)
+				.Order(StringComparer.Ordinal)
+				.ToList());
+	}
+
 	private static IReadOnlyDictionary<string, List<AttachmentComplianceAttachment>> BuildAttachmentIndex(
 		ReportData reportData,
 		IReadOnlyDictionary<string, string> linkedFiles)
