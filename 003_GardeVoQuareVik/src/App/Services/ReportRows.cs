@@ -89,6 +89,26 @@ internal static class ReportRows
     }
 
     /// <summary>
+    /// A record's snapshot versions from a batch timeline (section → record key → versions): the
+    /// entry keyed by the record id, else the first whose versions carry that id. None without a
+    /// timeline or id.
+    /// </summary>
+    public static IReadOnlyList<RecordVersion> Versions(
+        IReadOnlyDictionary<string, IReadOnlyDictionary<string, IReadOnlyList<RecordVersion>>>? timeline,
+        string section,
+        string recordId)
+    {
+        if (timeline is null || recordId.Length == 0 || !timeline.TryGetValue(section, out var records))
+        {
+            return [];
+        }
+
+        return records.TryGetValue(recordId, out var versions)
+            ? versions
+            : records.Values.FirstOrDefault(list => list.Any(version => RecordId(version.Data) == recordId)) ?? [];
+    }
+
+    /// <summary>
     /// Contact id → display name; a blank Name falls back to first and last name, and a later row
     /// with the same id wins.
     /// </summary>
