@@ -97,6 +97,13 @@ internal static class XeroXmlParser
 
             cancellationToken.ThrowIfCancellationRequested();
             var child = (XElement)XNode.ReadFrom(reader);
+            // An empty element (<Contact/>) says nothing about the layout, so the choice waits.
+            if (childrenAreRecords is null && !child.HasElements && child.Value.Length == 0)
+            {
+                AddField(child, "", "", sectionRecord);
+                continue;
+            }
+
             childrenAreRecords ??= child.HasElements;
             if (!childrenAreRecords.Value)
             {
@@ -120,7 +127,7 @@ internal static class XeroXmlParser
         }
 
         reader.Read();
-        if (sectionRecord.Count > 0)
+        if (childrenAreRecords != true && sectionRecord.Values.Any(value => value is not ""))
         {
             rows.Add(ToRow(sectionRecord));
         }
