@@ -15,6 +15,7 @@ public sealed class BatchXmlImportServiceTests : IDisposable
     {
         WriteSnapshot("1", "2026-06-01T00:00:00Z", """
             <Backup>
+              <Accounts><Account><AccountID>a2</AccountID><Code>200</Code><Name>Sales</Name><Type>REVENUE</Type></Account></Accounts>
               <Invoices>
                 <Invoice><InvoiceNumber>INV-1</InvoiceNumber><Type>ACCREC</Type><Status>AUTHORISED</Status><ContactName>Acme</ContactName><Total>1200.00</Total></Invoice>
                 <Invoice><InvoiceNumber>INV-2</InvoiceNumber><Type>ACCREC</Type><Status>DRAFT</Status><ContactName>Acme</ContactName><Total>100.00</Total></Invoice>
@@ -28,6 +29,7 @@ public sealed class BatchXmlImportServiceTests : IDisposable
         // An incremental backup: INV-2 is absent and stays as it last stood.
         WriteSnapshot("2", "2026-07-01T00:00:00Z", """
             <Backup>
+              <Accounts><Account><AccountID>a2</AccountID><Code>200</Code><Name>Sales</Name><Type>REVENUE</Type></Account></Accounts>
               <Invoices>
                 <Invoice><InvoiceNumber>INV-1</InvoiceNumber><Type>ACCREC</Type><Status>PAID</Status><ContactName>Acme</ContactName><Total>1200.00</Total></Invoice>
                 <Invoice><InvoiceNumber>INV-3</InvoiceNumber><Type>ACCREC</Type><Status>AUTHORISED</Status><ContactName>Beta</ContactName><Total>50.00</Total></Invoice>
@@ -45,6 +47,8 @@ public sealed class BatchXmlImportServiceTests : IDisposable
         var paid = result.Timeline["Invoices"]["InvoiceNumber:INV-1"];
         Assert.Equal([(labels[0], "new"), (labels[1], "modified")], paid.Select(version => (version.Snapshot, version.ChangeType)));
         Assert.Equal(["Status"], paid[1].ChangedFields);
+        // An unchanged record adds no version.
+        Assert.Equal([(labels[0], "new")], result.Timeline["Accounts"]["AccountID:a2"].Select(version => (version.Snapshot, version.ChangeType)));
         Assert.Equal([(labels[1], "new")], result.Timeline["Invoices"]["InvoiceNumber:INV-3"].Select(version => (version.Snapshot, version.ChangeType)));
 
         var invoices = result.Data.Tables["Invoices"];
