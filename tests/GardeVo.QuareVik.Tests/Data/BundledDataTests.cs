@@ -52,7 +52,7 @@ public class BundledDataTests
     {
         // The view model reads this resource the same way (web defaults) and refuses the whole set
         // when an article lacks an id or title or has a null summary or body.
-        using var stream = typeof(HelpArticle).Assembly.GetManifestResourceStream("GardeVo.QuareVik.App.Data.published-help.json");
+        using var stream = typeof(global::GardeVo.QuareVik.App.Services.UpdateService).Assembly.GetManifestResourceStream("GardeVo.QuareVik.App.Data.published-help.json");
         var articles = JsonSerializer.Deserialize<HelpArticle[]>(stream!, new JsonSerializerOptions(JsonSerializerDefaults.Web));
 
         Assert.NotEmpty(articles!);

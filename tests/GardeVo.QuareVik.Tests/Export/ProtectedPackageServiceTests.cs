@@ -41,6 +41,7 @@ public sealed class ProtectedPackageServiceTests
         Assert.Equal(("2026-02", "UPDATED", "Ann Lee", "Email"), (version.Snapshot, version.ChangeType, version.Data["Name"], Assert.Single(version.ChangedFields)));
         Assert.Equal(new SnapshotObservation("s1", "February", "2026-02-28", 0), Assert.Single(opened.Observations!));
         Assert.Equal("True", opened.Settings["pii.visible"]);
+        Assert.Equal("Reading the ledger", Assert.Single(opened.HelpArticles!).Title);
         Assert.Equal(restricted, opened.Permissions);
     }
 
@@ -125,6 +126,7 @@ public sealed class ProtectedPackageServiceTests
             }
         },
         Observations = [new SnapshotObservation("s1", "February", "2026-02-28", 0)],
-        Settings = new Dictionary<string, string> { ["pii.visible"] = "True" }
+        Settings = new Dictionary<string, string> { ["pii.visible"] = "True" },
+        HelpArticles = [new global::GardeVo.QuareVik.App.ViewModels.HelpArticle("a1", "Reading the ledger", "", "Open General Ledger.", "2026-02-28")]
     };
 }

@@ -1,3 +1,4 @@
+using GardeVo.QuareVik.App.ViewModels;
 using GardeVo.QuareVik.Core;
 
 namespace GardeVo.QuareVik.App.Services;
@@ -24,4 +25,7 @@ public sealed record ProtectedPackagePayload
     public IReadOnlyList<SnapshotObservation>? Observations { get; init; }
 
     public IReadOnlyDictionary<string, string> Settings { get; init; } = new Dictionary<string, string>();
+
+    /// <summary>The help articles that travel with the package; null when it carries none.</summary>
+    public IReadOnlyList<HelpArticle>? HelpArticles { get; init; }
 }
