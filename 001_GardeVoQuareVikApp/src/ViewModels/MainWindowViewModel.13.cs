@@ -83,17 +83,6 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private Task ExportPaymentPerformanceCsvAsync(CancellationToken cancellationToken)
-    {
-        return ExportPaymentPerformanceAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (reports, title) => PaymentPerformanceReportExportService.BuildCsv(reports, PaymentPerformanceReportBuilder.CarLabel, _protectedPackagePermissions, title),
-            cancellationToken);
-    }
-
-    [RelayCommand]
     private Task ExportBackDatedCsvAsync(CancellationToken cancellationToken)
     {
         return ExportBackDatedAsync(
@@ -101,39 +90,6 @@ public partial class MainWindowViewModel : ViewModelBase
             "csv",
             "text/csv",
             (report, title) => BackDatedReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
-            cancellationToken);
-    }
-
-    [RelayCommand]
-    private Task ExportTrackingUsageCsvAsync(CancellationToken cancellationToken)
-    {
-        return ExportTrackingUsageReportAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (report, title) => TrackingUsageReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
-            cancellationToken);
-    }
-
-    [RelayCommand]
-    private Task ExportGeneralLedgerCsvAsync(CancellationToken cancellationToken)
-    {
-        return ExportGeneralLedgerAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (report, title) => GeneralLedgerReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
-            cancellationToken);
-    }
-
-    [RelayCommand]
-    private Task ExportGlExceptionsCsvAsync(CancellationToken cancellationToken)
-    {
-        return ExportGlExceptionsAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (report, title) => GlIntegrityExceptionReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
             cancellationToken);
     }
 

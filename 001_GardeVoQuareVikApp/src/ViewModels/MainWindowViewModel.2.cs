@@ -57,59 +57,8 @@ public partial class MainWindowViewModel : ViewModelBase
     /// length.
     /// </summary>
     private const string PdfMaskedValue = "******";
-    private static readonly JsonSerializerOptions SavedSearchJsonOptions;
-    private static readonly JsonSerializerOptions ProtectedStandaloneJsonOptions;
-    private static readonly IReadOnlyDictionary<string, int> ExploreSectionOrder;
-    private static readonly HashSet<string> SpecialExploreTables;
-    private static readonly string[] ExpectedXeroSections;
-    private static readonly IReadOnlyDictionary<string, string[]> DataModeColumns;
-    private static readonly IReadOnlyDictionary<string, string[]> RecordDetailFieldOrder;
-    private static readonly HashSet<string> RecordDetailMetadataFields;
-    private static readonly string[] DashboardExpenseColors;
-    private static readonly string[] ImportWorkspaceSettingKeys;
-    private static readonly IReadOnlyDictionary<string, string> FieldToSectionMap;
-    private static readonly IReadOnlyDictionary<string, string> NarrativeAiSystemPrompts;
-    private static readonly string[] IdentityFields;
-    private static readonly string[] BatchTimelineIdentityFields;
-    private static readonly IReadOnlySet<string> ReportPdfNavigationKeys;
     private readonly NavigationItemViewModel _defaultItem;
-    private readonly ReportImportService _importService;
-    private readonly BatchXmlImportService _batchImportService;
-    private readonly CsvSectionImportService _csvSectionImportService;
-    private readonly XmlSectionImportService _xmlSectionImportService;
-    private readonly CsvTableExportService _csvExportService;
-    private readonly InvoicePdfExportService _invoicePdfExportService;
-    private readonly ReportPdfExportService _reportPdfExportService;
-    private readonly ReportXlsxExportService _reportXlsxExportService;
-    private readonly List<ReportDrillDownRowViewModel> _allReportDrillDownRows;
-    private readonly AttachmentFolderLinker _attachmentFolderLinker;
-    private readonly GlobalSearchService _globalSearchService;
-    private readonly AdvancedSearchService _advancedSearchService;
-    private readonly SalesReportService _salesReportService;
-    private readonly AgeingReportService _ageingReportService;
-    private readonly BankSummaryService _bankSummaryService;
-    private readonly ProfitAndLossService _profitAndLossService;
-    private readonly ProfitAndLossXlsxExportService _profitAndLossXlsxExportService;
-    private readonly BalanceSheetService _balanceSheetService;
-    private readonly AttachmentComplianceReportService _attachmentComplianceReportService;
-    private readonly DocumentAttachmentExportService _documentAttachmentExportService;
-    private readonly PaymentAuditService _paymentAuditService;
-    private readonly ChainFractureService _chainFractureService;
-    private readonly PaymentPerformanceService _paymentPerformanceService;
-    private readonly BackDatedAdjustmentService _backDatedAdjustmentService;
-    private readonly TrackingUsageService _trackingUsageService;
-    private readonly TransactionTrailService _transactionTrailService;
-    private readonly NarrativeTimelineService _narrativeTimelineService;
     private readonly INarrativeAiStoryService _narrativeAiStoryService;
-    private readonly FeatureGuideData _featureGuideData;
-    private readonly IReadOnlyList<FeatureAnalysisSectionViewModel> _featureAnalysisSections;
-    private readonly AuditExploreNarrativeData _auditExploreNarrativeData;
-    private readonly StandaloneWelcomeData _standaloneWelcomeData;
-    private readonly HelpManifestData _helpManifestData;
-    private readonly HelpInstructionData _helpInstructionData;
-    private readonly ProtectedPackageService _protectedPackageService;
-    private readonly GeneralLedgerService _generalLedgerService;
-    private readonly GlExceptionService _glExceptionService;
     private const string FeedbackEmailAddress = "support@vendor.example";
     private const string DefaultEmailTemplateSubject = "GardeVo QuareVik Off-line backapp";
     /// <summary>
@@ -118,18 +67,8 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private const string DefaultEmailTemplateBody = "<p>Please find the attached standalone report viewer file. Open the HTML file in any browser to explore your Xero backup data offline.</p><p><strong>What's New in This Release</strong></p><ul><li>Interactive data tables across all Xero backup sections</li><li>Detailed record views with cross-references and related data navigation</li><li>Full attachment support for linked downloaded attachment folders</li><li>XML source viewer, PII masking, History &amp; Notes extraction, CSV/XML imports, and protected offline exports</li></ul><p>Download QuareVik Backapp Off-line Data Viewer: https://vendor.example/sdm_downloads/quarevik-backapp-off-line-data-viewer/</p><p>Have a suggestion or found a bug? Visit https://vendor.example/featurerequestsnexgen/ to share your feedback.</p><p>Sent from GardeVo QuareVik backapp</p>";
     private SectionSummaryViewModel _selectedSection;
-    private ReportData _latestReportData;
-    private IReadOnlyList<IReadOnlyDictionary<string, string>> _currentFilteredRows;
-    private IReadOnlyDictionary<string, string> _attachmentMatches;
-    private IReadOnlyDictionary<string, string> _importedNarrativeTokens;
     private IReadOnlyDictionary<string, string> _selectedRecordSourceRow;
-    private string _selectedRecordSectionName;
     private IReadOnlyDictionary<string, IReadOnlyDictionary<string, IReadOnlyList<RecordVersion>>> _currentBatchTimeline;
-    private readonly Dictionary<string, List<string>> _columnOrderBySection;
-    private readonly HashSet<string> _expandedAttachmentBrowserFolders;
-    private readonly HashSet<string> _expandedDocumentAttachmentPreviewFolders;
-    private ProtectedPackagePermissions _protectedPackagePermissions;
-    private string _selectedNavigationKey;
     private int _currentPageIndex;
     private string _currentWorkspaceDatabasePath;
     private string _currentWorkspacePassphrase;
@@ -152,24 +91,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
     [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
     private InvoiceRecordDetailViewModel selectedInvoiceDetail;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedContactDetail))]
-    [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
-    [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
-    private ContactRecordDetailViewModel selectedContactDetail;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedItemDetail))]
-    [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
-    [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
-    private ItemRecordDetailViewModel selectedItemDetail;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedDesignedRecordDetail))]
-    [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
-    [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
-    private DesignedRecordDetailViewModel selectedDesignedRecordDetail;
 
     /// <summary>
     /// Each Has and HasNo pair is two independent properties, not one derived from the other. They
@@ -1320,15 +1241,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(NarrativeTimelineNameState))]
     private bool isPiiVisible;
 
-    /// <summary>
-    /// Lookup tables from row values to colours for colour-coded rows. The empty table applies
-    /// where a section has no colour rules.
-    /// </summary>
-    private static readonly IReadOnlyDictionary<string, string> EmptyRowColorValues;
-    private static readonly IReadOnlyDictionary<string, string> BankTransactionRowColors;
-    private static readonly IReadOnlyDictionary<string, string> InvoiceRowColors;
-    private static readonly IReadOnlyDictionary<string, string> CreditNoteRowColors;
-    private static readonly IReadOnlyDictionary<string, string> PaymentRowColors;
     private readonly Dictionary<string, string> _sectionSearches;
     private ReportData _sectionSearchData;
     private bool _refreshingActorOptions;
@@ -1366,12 +1278,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private string selectedAttachmentState;
 
-    /// <summary>
-    /// Static, so one client and its connection pool are shared across every instance and request,
-    /// instead of a new client being opened for each help call.
-    /// </summary>
-    private static readonly HttpClient HelpClient;
-    private static readonly HelpArticle[] BundledPublishedArticles;
     private HelpArticle[] _publishedArticles;
     private IReadOnlyList<HelpArticle> _packageArticles;
 
@@ -1416,16 +1322,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private string reversalState;
 
     [ObservableProperty]
-    private string reversalOrder;
-
-    [ObservableProperty]
     private bool unresolvedReversalsOnly;
-
-    [ObservableProperty]
-    private string reversalJournalKind;
-
-    [ObservableProperty]
-    private string reversalSource;
 
     [ObservableProperty]
     private IReadOnlyList<string> reversalSources;
@@ -1435,9 +1332,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     private DateTime? reversalTo;
-
-    [ObservableProperty]
-    private string reversalSearch;
 
     [ObservableProperty]
     private string reversalSide;
@@ -1520,19 +1414,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private string snapshotAuditTitle;
 
     [ObservableProperty]
-    private string snapshotAuditSearch;
-
-    [ObservableProperty]
     private IReadOnlyList<string> auditSnapshotChoices;
 
     [ObservableProperty]
     private bool isBankUpdatesVisible;
-
-    [ObservableProperty]
-    private string snapshotAuditLayout;
-
-    [ObservableProperty]
-    private string snapshotAuditSection;
 
     [ObservableProperty]
     private bool includeNewAuditRecords;
@@ -1547,25 +1432,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private DateTimeOffset? bankUpdateTo;
 
     [ObservableProperty]
-    private string snapshotAuditStart;
-
-    [ObservableProperty]
-    private string snapshotAuditEnd;
-
-    [ObservableProperty]
-    private string snapshotAuditKind;
-
-    [ObservableProperty]
-    private string snapshotHistoryTiming;
-
-    [ObservableProperty]
     private string snapshotAuditSummary;
-
-    [ObservableProperty]
-    private string snapshotAuditDetail;
-
-    [ObservableProperty]
-    private SnapshotAuditEntry selectedSnapshotAuditEntry;
 
     [ObservableProperty]
     private IReadOnlyList<SnapshotAuditEntry> snapshotAuditRows;

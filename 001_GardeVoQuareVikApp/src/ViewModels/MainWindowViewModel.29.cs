@@ -143,12 +143,6 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedInvoiceDetail))]
-    [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
-    [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
-    private InvoiceRecordDetailViewModel? selectedInvoiceDetail;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelectedContactDetail))]
     [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
     [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
@@ -165,10 +159,4 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasDesignedSelectedRecordDetail))]
     [NotifyPropertyChangedFor(nameof(HasGenericSelectedRecordDetail))]
     private DesignedRecordDetailViewModel? selectedDesignedRecordDetail;
-
-    [ObservableProperty]
-    private bool hasBalanceSheetAssets;
-
-    [ObservableProperty]
-    private bool hasNoBalanceSheetAssets;
 }

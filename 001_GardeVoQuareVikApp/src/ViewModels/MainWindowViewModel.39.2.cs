@@ -95,9 +95,4 @@ public partial class MainWindowViewModel : ViewModelBase
         long ContentLength,
         string XeroId,
         string? LocalPath);
-
-    private sealed partial record SectionSearchSpec(
-        string Label,
-        string Placeholder,
-        IReadOnlyList<string> Fields);
 }

@@ -34,26 +34,6 @@ namespace GardeVo.QuareVik.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    private RelayCommand<TablePreviewRowViewModel>? selectPreviewRowCommand;
-    private AsyncRelayCommand? exportSelectedInvoicePdfCommand;
-    private AsyncRelayCommand? exportSelectedInvoiceDataCommand;
-    private AsyncRelayCommand? openSelectedAttachmentCommand;
-    private AsyncRelayCommand? revealSelectedAttachmentCommand;
-    private RelayCommand<RelatedRecordLinkViewModel>? navigateToRelatedRecordCommand;
-    private AsyncRelayCommand? refreshHelpCommand;
-    private RelayCommand? newHelpArticleCommand;
-    private AsyncRelayCommand? saveHelpCommand;
-    private RelayCommand? nextReversalActivitiesCommand;
-    private RelayCommand? previousReversalActivitiesCommand;
-    private RelayCommand? useReversalActivityCommand;
-    private RelayCommand<string>? openReversalJournalCommand;
-    private RelayCommand? openReversalActivityCommand;
-    private AsyncRelayCommand? saveReversalReviewCommand;
-    private AsyncRelayCommand? toggleReversalSuppressionCommand;
-    private AsyncRelayCommand? exportReversalCsvCommand;
-    private RelayCommand? nextAuditPageCommand;
-    private RelayCommand? previousAuditPageCommand;
-    private RelayCommand? openSnapshotAuditRecordCommand;
     private static readonly JsonSerializerOptions SavedSearchJsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
@@ -340,86 +320,6 @@ public partial class MainWindowViewModel : ViewModelBase
         AllowAutoRedirect = false,
     });
     private static readonly IReadOnlyList<HelpArticle> BundledPublishedArticles = LoadBundledPublishedArticles();
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand<TablePreviewRowViewModel> SelectPreviewRowCommand => selectPreviewRowCommand ??= new RelayCommand<TablePreviewRowViewModel>(SelectPreviewRow);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand ExportSelectedInvoicePdfCommand => exportSelectedInvoicePdfCommand ??= new AsyncRelayCommand(ExportSelectedInvoicePdfAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand ExportSelectedInvoiceDataCommand => exportSelectedInvoiceDataCommand ??= new AsyncRelayCommand(ExportSelectedInvoiceDataAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand OpenSelectedAttachmentCommand => openSelectedAttachmentCommand ??= new AsyncRelayCommand(OpenSelectedAttachmentAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand RevealSelectedAttachmentCommand => revealSelectedAttachmentCommand ??= new AsyncRelayCommand(RevealSelectedAttachmentAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand<RelatedRecordLinkViewModel> NavigateToRelatedRecordCommand => navigateToRelatedRecordCommand ??= new RelayCommand<RelatedRecordLinkViewModel>(NavigateToRelatedRecord);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand RefreshHelpCommand => refreshHelpCommand ??= new AsyncRelayCommand(RefreshHelpAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand NewHelpArticleCommand => newHelpArticleCommand ??= new RelayCommand(NewHelpArticle);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand SaveHelpCommand => saveHelpCommand ??= new AsyncRelayCommand(SaveHelpAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand NextReversalActivitiesCommand => nextReversalActivitiesCommand ??= new RelayCommand(NextReversalActivities);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand PreviousReversalActivitiesCommand => previousReversalActivitiesCommand ??= new RelayCommand(PreviousReversalActivities);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand UseReversalActivityCommand => useReversalActivityCommand ??= new RelayCommand(UseReversalActivity);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand<string> OpenReversalJournalCommand => openReversalJournalCommand ??= new RelayCommand<string>(OpenReversalJournal);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand OpenReversalActivityCommand => openReversalActivityCommand ??= new RelayCommand(OpenReversalActivity);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand SaveReversalReviewCommand => saveReversalReviewCommand ??= new AsyncRelayCommand(SaveReversalReviewAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand ToggleReversalSuppressionCommand => toggleReversalSuppressionCommand ??= new AsyncRelayCommand(ToggleReversalSuppressionAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IAsyncRelayCommand ExportReversalCsvCommand => exportReversalCsvCommand ??= new AsyncRelayCommand(ExportReversalCsvAsync);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand NextAuditPageCommand => nextAuditPageCommand ??= new RelayCommand(NextAuditPage);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand PreviousAuditPageCommand => previousAuditPageCommand ??= new RelayCommand(PreviousAuditPage);
-
-    [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-    [ExcludeFromCodeCoverage]
-    public IRelayCommand OpenSnapshotAuditRecordCommand => openSnapshotAuditRecordCommand ??= new RelayCommand(OpenSnapshotAuditRecord);
 
     private void OpenBankSummaryAccountDrillDown(BankSummaryAccountViewModel account) =>
         OpenReportDrillDown(account);

@@ -77,15 +77,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return _snapshotPositions.GetValueOrDefault(version.Snapshot, -1);
     }
 
-    private readonly record struct AttachmentBrowserFile(
-        string Section,
-        string ParentName,
-        string FileName,
-        string MimeType,
-        long ContentLength,
-        string XeroId,
-        string LocalPath);
-
     private sealed record SectionSearchSpec(string Label, string Placeholder, IReadOnlyList<string> Fields)
     {
         /// <summary>

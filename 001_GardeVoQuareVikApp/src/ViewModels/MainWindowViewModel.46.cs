@@ -12,8 +12,6 @@ namespace GardeVo.QuareVik.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    private sealed partial record SavedSearchConditionItem;
-
     private sealed record NarrativeSharePayload(
         string Type,
         int Version,

@@ -259,16 +259,9 @@ internal partial class MainWindowViewModel : ObservableObject
     private string? _balanceSheetDateDropDown;
     private IDataStoreKey? _balanceSheetReportDataStoreKey;
 
-    public string? StandaloneWelcomeTitle { get; protected set; }
-
-    public string? StandaloneWelcomeBodyText { get; protected set; }
-
     public string? ApplicationVersionDisplayText { get; private set; }
 
     public GardeVoMetadata? GardeVoMetadata { get; protected set; }
-
-    [ObservableProperty]
-    public partial bool ShowGettingStartedBanner { get; private set; }
 
     public IAsyncRelayCommand? WorkspaceLoadCommand { get; private set; }
     public IAsyncRelayCommand? LoadClientAccessGatewayCommand { get; private set; }
@@ -284,11 +277,7 @@ internal partial class MainWindowViewModel : ObservableObject
     public IAsyncRelayCommand? DownloadReviewRequestFilesCommand { get; private set; }
     public IAsyncRelayCommand? ApproveReviewRequestCommand { get; private set; }
     public IAsyncRelayCommand? RequestReviewRequestChangesCommand { get; private set; }
-    public IAsyncRelayCommand? LoadDemoWorkspaceCommand { get; private set; }
-    public IAsyncRelayCommand<RecentWorkspaceViewModel>? RenameRecentWorkspaceCommand { get; private set; }
-    public IAsyncRelayCommand<RecentWorkspaceViewModel>? DeleteRecentWorkspaceCommand { get; private set; }
     public IAsyncRelayCommand? OpenDashboardCommand { get; private set; }
-    public IRelayCommand? RenameCurrentWorkspaceCommand { get; private set; }
     public IRelayCommand? DisplayMemoryUsageCommand { get; protected set; }
     public IAsyncRelayCommand? DisplayJsonCommand { get; protected set; }
     public IAsyncRelayCommand? PreviewCsvWriteCommand { get; protected set; }
@@ -305,9 +294,7 @@ internal partial class MainWindowViewModel : ObservableObject
 	public IAsyncRelayCommand? SaveGardeVoMetadataCommand { get; private set; }
 	public IRelayCommand? CancelGardeVoMetadataCommand { get; private set; }
 	public IRelayCommand? ShowTrialBalanceReportCommand { get; private set; }
-    public IRelayCommand? DismissGettingStartedCommand { get; private set; }
     public IRelayCommand? RefreshRecentWorkspacesCommand { get; private set; }
-    public IAsyncRelayCommand<RecentWorkspaceViewModel>? OpenRecentWorkspaceCommand { get; private set; }
     public IAsyncRelayCommand? OpenRecentWorkspaceLocationCommand { get; private set; }
 
     /// <summary>

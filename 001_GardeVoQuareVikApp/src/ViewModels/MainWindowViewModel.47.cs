@@ -39,8 +39,6 @@ namespace GardeVo.QuareVik.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    private sealed partial record StandaloneProtectedPermissions;
-
     /// <summary>
     /// Lets a single await using release a whole batch of picked files; an empty list disposes
     /// nothing.

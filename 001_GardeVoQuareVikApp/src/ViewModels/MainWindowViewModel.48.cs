@@ -715,11 +715,6 @@ public partial class MainWindowViewModel : ViewModelBase
         CycleShellModeFromChrome();
     }
 
-    private void OpenAdvancedSearch()
-    {
-        OpenTransactionSearch();
-    }
-
     private void BrowseAttachments()
     {
         RecordSearchNavigation("Attachment browser", "Ctrl+Shift+A");

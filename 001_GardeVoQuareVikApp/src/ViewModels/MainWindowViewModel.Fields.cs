@@ -40,12 +40,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private SnapshotAuditEntry? selectedSnapshotAuditEntry;
 
-    [ObservableProperty]
-    private IReadOnlyList<SnapshotAuditEntry> snapshotAuditRows;
-
-    [ObservableProperty]
-    private IReadOnlyList<string> snapshotAuditKinds;
-
     partial void OnIsNavigationMenuPinnedChanged(bool value)
     {
         ApplyNavigationPinMode();
