@@ -200,7 +200,7 @@ internal sealed class ProfitAndLossSummaryState(
 /// Bound by the account templates in MainWindow.axaml. Every member is required, so an instance
 /// cannot be created with a missing label.
 /// </summary>
-internal class BalanceSheetAccountViewModel
+public class BalanceSheetAccountViewModel
 {
     public required string Code { get; init; }
 
@@ -249,7 +249,7 @@ internal class RecentWorkspaceViewModel
     public required string DatabasePath { get; init; }
 }
 
-internal partial class MainWindowViewModel : ObservableObject
+public partial class MainWindowViewModel : ViewModelBase
 {
     private readonly IRecentWorkspaceService _recentWorkspaceService;
 	private readonly ISecureTokenStorageService _secureTokenStorageService;
