@@ -12,19 +12,6 @@ using GardeVo.QuareVik.Storage;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 
-public sealed class NarrativeContactFilterViewModel
-{
-    public NarrativeContactFilterViewModel(string value, string label)
-    {
-        Value = value;
-        Label = label;
-    }
-
-    public string Value { get; }
-
-    public string Label { get; }
-}
-
 public partial class MainWindowViewModel : ViewModelBase
 {
     public async Task ExportCsvAsync(CancellationToken cancellationToken)
