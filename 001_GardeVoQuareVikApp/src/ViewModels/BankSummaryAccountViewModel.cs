@@ -53,6 +53,10 @@ public sealed class BankSummaryAccountViewModel
 
     public string SpentText { get; }
 
+    public string ReceivedLabel => ReceivedText;
+
+    public string SpentLabel => SpentText;
+
     public string NetLabel { get; }
 
     public string NetText => NetLabel;

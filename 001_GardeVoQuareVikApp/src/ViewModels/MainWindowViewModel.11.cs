@@ -85,7 +85,7 @@ public partial class MainWindowViewModel
         // In audit mode the protected envelope is serialized and embedded in the audit HTML page
         // instead of the standalone viewer.
         var html = mode == "audit"
-            ? BuildAuditHtml(JsonSerializer.Serialize(payload, ProtectedStandaloneJsonOptions), isProtectedContainer: true)
+            ? BuildAuditHtml(JsonSerializer.Serialize(payload, ProtectedStandaloneJsonOptions), encrypted: true)
             : BuildProtectedStandaloneHtml(payload);
         // Encoding.UTF8.GetBytes writes no byte order mark.
         var bytes = Encoding.UTF8.GetBytes(html);
@@ -244,7 +244,7 @@ public partial class MainWindowViewModel
         }).ToList();
 
         // PII columns are included because this table declares none.
-        await _csvExportService.ExportAsync(table, rows, destination, includePiiColumns: true, cancellationToken).ConfigureAwait(true);
+        await _csvExportService.ExportAsync(table, rows, destination, showPii: true, cancellationToken).ConfigureAwait(true);
         StatusMessage = $"Exported {rows.Count:N0} attachment report rows to CSV.";
     }
 

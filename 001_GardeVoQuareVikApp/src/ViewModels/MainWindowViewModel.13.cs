@@ -74,23 +74,13 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private Task ExportChainFracturesCsvAsync(CancellationToken cancellationToken)
     {
-        return ExportChainFracturesAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (report, title) => ChainFractureReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
-            cancellationToken);
+        return ExportChainFracturesAsync(cancellationToken);
     }
 
     [RelayCommand]
     private Task ExportBackDatedCsvAsync(CancellationToken cancellationToken)
     {
-        return ExportBackDatedAsync(
-            "CSV",
-            "csv",
-            "text/csv",
-            (report, title) => BackDatedReportExportService.BuildCsv(report, _protectedPackagePermissions, title),
-            cancellationToken);
+        return ExportBackDatedAdjustmentsAsync(cancellationToken);
     }
 
     [RelayCommand]
@@ -573,7 +563,7 @@ public partial class MainWindowViewModel : ViewModelBase
             pickedFile.LocalPath,
             sourceXml,
             "Single XML import",
-            fileCount: 1,
-            statusSuffix: $"Imported {pickedFile.FileName}").ConfigureAwait(false);
+            snapshotCount: 1,
+            latestImportSummary: $"Imported {pickedFile.FileName}").ConfigureAwait(false);
     }
 }

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Browser;
 using GardeVo.QuareVik.App.Services;
-using GardeVo.QuareVik.App.Views;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;
@@ -215,25 +214,17 @@ public partial class MainWindowViewModel : ViewModelBase
         int snapshotCount = 0,
         string? latestImportSummary = null)
     {
-        var saveRequest = await CreateEncryptedWorkspaceSaveRequestAsync(
-            reportData,
+        // The passphrase is handed back so the caller can reopen the encrypted store later.
+        return await SaveAsNewWorkspaceCoreAsync(
             displayName,
             sourceFileName,
-            sourceLocalPath,
-            sourceXml,
             importKind,
             snapshotCount,
             latestImportSummary,
+            reportData,
+            sourceLocalPath,
+            sourceXml,
             cancellationToken).ConfigureAwait(false);
-        var result = await EncryptedWorkspaceFileSaver.SaveAsync(saveRequest, cancellationToken).ConfigureAwait(false);
-
-        // The passphrase is handed back so the caller can reopen the encrypted store later.
-        return new WorkspaceSaveResult
-        {
-            DatabasePath = result.DatabasePath,
-            Passphrase = result.Passphrase,
-            Metadata = result.Metadata
-        };
     }
 
     private void ApplyWorkspacePrivacyPreferences(WorkspaceMetadata? metadata)

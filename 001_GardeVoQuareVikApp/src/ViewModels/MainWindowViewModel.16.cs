@@ -16,15 +16,12 @@ using CommunityToolkit.Mvvm.Input;
 using Duende.IdentityModel;
 using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Browser;
-using GardeVo.QuareVik.App.Reports;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
 using GardeVo.QuareVik.Storage;
-using QuareVikRuleSeverity = GardeVo.QuareVik.Storage.RuleSeverity;
-using QuareVikRuleStatus = GardeVo.QuareVik.Storage.RuleStatus;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 
@@ -186,15 +183,15 @@ public partial class MainWindowViewModel : ViewModelBase
         return _selectedNavigationKey switch
         {
             "sales" => new ReportPdfDocument(
-                title: "Sales Report",
-                subtitle: SalesReportSummary,
-                summaryLines:
+                Title: "Sales Report",
+                Subtitle: SalesReportSummary,
+                SummaryLines:
                 [
                     "Customers: " + SalesReportCustomerCount,
                     "Invoices: " + SalesReportInvoiceCount,
                     "Total sales: " + SalesReportTotal
                 ],
-                sections:
+                Sections:
                 [
                     ReportPdfSectionFromRows(
                         "Top Customers",
@@ -221,9 +218,9 @@ public partial class MainWindowViewModel : ViewModelBase
                 AgedPayablesTotal,
                 AgedPayablesContacts),
             "bank-summary" => new ReportPdfDocument(
-                title: "Bank Summary Report",
-                subtitle: BankSummaryFeature.Summary,
-                summaryLines:
+                Title: "Bank Summary Report",
+                Subtitle: BankSummaryFeature.Summary,
+                SummaryLines:
                 [
                     "Accounts: " + BankSummaryFeature.AccountCount,
                     "Transactions: " + BankSummaryFeature.TransactionCount,
@@ -231,7 +228,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     "Spent: " + BankSummaryFeature.Spent,
                     "Net: " + BankSummaryFeature.Net
                 ],
-                sections:
+                Sections:
                 [
                     ReportPdfSectionFromRows(
                         "Bank Accounts",
@@ -245,9 +242,9 @@ public partial class MainWindowViewModel : ViewModelBase
                             ("Net", account.NetLabel))))
                 ]),
             "trial-balance" => new ReportPdfDocument(
-                title: "Trial Balance Report",
-                subtitle: TrialBalanceFeature.Summary,
-                summaryLines:
+                Title: "Trial Balance Report",
+                Subtitle: TrialBalanceFeature.Summary,
+                SummaryLines:
                 [
                     "Accounts: " + TrialBalanceFeature.AccountCount,
                     "Debits: " + TrialBalanceFeature.Debits,
@@ -255,7 +252,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     "Difference: " + TrialBalanceFeature.Difference,
                     "State: " + TrialBalanceFeature.State
                 ],
-                sections:
+                Sections:
                 [
                     ReportPdfSectionFromRows(
                         "Accounts",
@@ -290,9 +287,9 @@ public partial class MainWindowViewModel : ViewModelBase
         IEnumerable<AgeingReportContactViewModel> contacts)
     {
         return new ReportPdfDocument(
-            title: title,
-            subtitle: summary,
-            summaryLines:
+            Title: title,
+            Subtitle: summary,
+            SummaryLines:
             [
                 "Contacts: " + contactCount,
                 "Current: " + current,
@@ -300,7 +297,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 "Total: " + total,
                 "As of: " + AgedReportsAsOfDate
             ],
-            sections:
+            Sections:
             [
                 ReportPdfSectionFromRows(
                     "Contacts",
@@ -372,9 +369,9 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         return new ReportPdfDocument(
-            title: "Profit and Loss Report",
-            subtitle: ProfitAndLossSummary,
-            summaryLines:
+            Title: "Profit and Loss Report",
+            Subtitle: ProfitAndLossSummary,
+            SummaryLines:
             [
                 "Revenue: " + ProfitAndLossRevenue,
                 "Expenses: " + ProfitAndLossExpenses,
@@ -382,15 +379,15 @@ public partial class MainWindowViewModel : ViewModelBase
                 "Source type: " + SelectedProfitAndLossSourceType,
                 "Period: " + FirstNonEmpty(ProfitAndLossDateFrom, "start") + " to " + FirstNonEmpty(ProfitAndLossDateTo, "end")
             ],
-            sections: sections);
+            Sections: sections);
     }
 
     private ReportPdfDocument BuildBalanceSheetReportPdf()
     {
         return new ReportPdfDocument(
-            title: "Balance Sheet",
-            subtitle: BalanceSheetSummary,
-            summaryLines:
+            Title: "Balance Sheet",
+            Subtitle: BalanceSheetSummary,
+            SummaryLines:
             [
                 "Assets: " + BalanceSheetAssetsTotal,
                 "Liabilities: " + BalanceSheetLiabilitiesTotal,
@@ -400,7 +397,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 "State: " + BalanceSheetState,
                 "As at: " + FirstNonEmpty(BalanceSheetAsAtDate, "latest")
             ],
-            sections:
+            Sections:
             [
                 BalanceSheetSection("Assets", BalanceSheetAssets),
                 BalanceSheetSection("Liabilities", BalanceSheetLiabilities),

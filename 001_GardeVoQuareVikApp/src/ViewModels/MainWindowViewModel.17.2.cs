@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
-using GardeVo.QuareVik.Export.Zip;
 using GardeVo.QuareVik.Reports;
 using GardeVo.QuareVik.Storage;
 using NarrativeReports = GardeVo.QuareVik.Reports;
@@ -45,7 +44,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// for a section name.
     /// </summary>
     private static string SectionDisplayName(string sectionName) =>
-        new SectionSummaryViewModel(sectionName, 0, 0).DisplayName;
+        new SectionSummaryViewModel(sectionName, 0, 0, false).DisplayName;
 
     /// <summary>
     /// Produces a lowercase ASCII slug in which each run of characters other than a-z and 0-9

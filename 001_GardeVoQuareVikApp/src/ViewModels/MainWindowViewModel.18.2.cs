@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
-using GardeVo.QuareVik.Core.Entities;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Storage;
 using System.Collections.Concurrent;

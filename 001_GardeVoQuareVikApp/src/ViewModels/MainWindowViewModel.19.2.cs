@@ -13,7 +13,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GardeVo.QuareVik.App.Models;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;

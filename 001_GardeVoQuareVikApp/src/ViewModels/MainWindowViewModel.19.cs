@@ -9,16 +9,12 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using GardeVo.QuareVik.Core;
-using GardeVo.QuareVik.Core.Config;
-using GardeVo.QuareVik.Core.Data;
 using GardeVo.QuareVik.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.Storage;
-using GardeVo.QuareVik.Storage.Entities;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Export;
-using GardeVo.QuareVik.Export.Models;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 
@@ -181,13 +177,13 @@ public partial class MainWindowViewModel
     private static StandaloneProtectedPermissions? MapStandalonePermissions(ProtectedPackagePermissions permissions)
     {
         StandaloneProtectedPermissions? output = new(
-            AllowReviewAnnotations: permissions.AllowReviewAnnotations ? true : null,
-            AllowDataImports: permissions.AllowDataImports ? true : null,
-            AllowCsvExports: permissions.AllowCsvExports ? true : null,
-            AllowNarrativeTimelineExports: permissions.AllowNarrativeTimelineExports ? true : null,
-            AllowInvoicePdfExport: permissions.AllowInvoicePdfExport ? true : null,
-            AllowInvoiceDataExport: permissions.AllowInvoiceDataExport ? true : null,
-            AllowAttachmentDownloads: permissions.AllowAttachmentDownloads ? true : null);
+            ReviewAnnotations: permissions.AllowReviewAnnotations ? true : null,
+            Imports: permissions.AllowDataImports ? true : null,
+            SectionCsv: permissions.AllowCsvExports ? true : null,
+            NarrativeTimelineExports: permissions.AllowNarrativeTimelineExports ? true : null,
+            InvoicePdf: permissions.AllowInvoicePdfExport ? true : null,
+            InvoiceDataExport: permissions.AllowInvoiceDataExport ? true : null,
+            AttachmentDownloads: permissions.AllowAttachmentDownloads ? true : null);
 
         // When no permission is granted, the payload carries no permissions object at all.
         return output.HasAnyPermission ? output : null;

@@ -10,16 +10,8 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.Core;
-using GardeVo.QuareVik.Core.Contracts.Scanning;
-using GardeVo.QuareVik.Core.Logging;
-using GardeVo.QuareVik.Core.Models;
-using GardeVo.QuareVik.Core.Providers;
-using GardeVo.QuareVik.Core.State;
-using GardeVo.QuareVik.Core.Utils;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;
-using GardeVo.QuareVik.OAuth;
-using GardeVo.QuareVik.OAuth.Extensions;
 using GardeVo.QuareVik.Storage;
 using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Browser;
@@ -280,10 +272,8 @@ public partial class MainWindowViewModel : ViewModelBase
             var changedFields = ChangedFieldsForPreviewRow(_selectedSection.Name, item.Row);
             var cells = headers.Select(header => new TablePreviewCellViewModel(
                     header,
-                    DisplayHeaderLabel(header),
-                    Value(item.Row, header),
-                    IsPii(header, piiColumns),
-                    changedFields.Contains(header) ? "Info" : null));
+                    FormatCell(item.Row, header, piiColumns),
+                    changedFields.Contains(header) ? "Info" : "Transparent"));
 
             var rowViewModel = new TablePreviewRowViewModel(
                 item.SourceIndex,
@@ -305,15 +295,14 @@ public partial class MainWindowViewModel : ViewModelBase
         var pageEnd = Math.Min((_currentPageIndex + 1) * PageSize, _currentFilteredRows.Count);
         PageSummary = $"Showing {pageStart:N0} to {pageEnd:N0} of {_currentFilteredRows.Count:N0}";
         // The previously selected index is used when it lands on the current page; otherwise the
-        // first row on the page is selected. adjustPagination is false so selecting the row does
-        // not move the page again.
+        // first row on the page is selected, without opening the record popup.
         var selectedRow = selectedSourceIndex is null
             ? PreviewRows.FirstOrDefault()
             : PreviewRows.FirstOrDefault(row => row.SourceIndex == selectedSourceIndex.Value)
             ?? PreviewRows.FirstOrDefault();
         if (selectedRow is not null)
         {
-            SelectPreviewRow(selectedRow, adjustPagination: false);
+            SelectPreviewRow(selectedRow, false);
         }
         else
         {

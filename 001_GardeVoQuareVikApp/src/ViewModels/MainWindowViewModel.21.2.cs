@@ -3,7 +3,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GardeVo.QuareVik.App.Forms;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;

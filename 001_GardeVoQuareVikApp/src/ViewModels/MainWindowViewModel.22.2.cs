@@ -191,7 +191,7 @@ public partial class MainWindowViewModel : ViewModelBase
             "_attachmentCount" => CountAttachments(sectionName, row).ToString("N0", CultureInfo.InvariantCulture),
             "_receiptUserName" => ResolveUserName(row),
             "_contactType" => ResolveContactType(row),
-            "_totalDebits" => ResolveJournalTotal(row, isDebit: true),
+            "_totalDebits" => ResolveJournalTotal(row, debit: true),
             "_accountNumber" => ResolveAccountNumber(row),
             "_invoiceNumber" => ResolveInvoiceNumber(row),
             "_poContactName" => ResolveContactName(row),
@@ -199,7 +199,7 @@ public partial class MainWindowViewModel : ViewModelBase
             "_receiptContactName" => ResolveContactName(row),
             "_riContactName" => ResolveContactName(row),
             "_related" => ResolveContactRelatedSummary(row),
-            "_totalCredits" => ResolveJournalTotal(row, isDebit: false),
+            "_totalCredits" => ResolveJournalTotal(row, debit: false),
             _ => string.Empty
         };
     }
@@ -285,11 +285,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
         return new DesignedRecordDetailViewModel(
             sectionName: sectionName,
-            sectionLabel: SectionDisplayName(sectionName),
+            kindLabel: SectionDisplayName(sectionName),
             title: FirstNonEmpty(title, SectionDisplayName(sectionName)),
             subtitle: subtitle,
             status: status,
-            recordType: recordType,
+            type: recordType,
             currency: currency,
             primaryAmountLabel: primaryAmount.Label,
             primaryAmount: primaryAmount.Value,

@@ -9,7 +9,6 @@ using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Schema = GardeVo.QuareVik.Core.Schema;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 

@@ -5,7 +5,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GardeVo.QuareVik.App.Dialogs;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;

@@ -3,10 +3,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.App.ViewModels.Features;
-using GardeVo.QuareVik.Core.Models;
 using GardeVo.QuareVik.Core.Services;
-using GardeVo.QuareVik.Import.Csv;
-using GardeVo.QuareVik.Import.Xml;
 using GardeVo.QuareVik.Reports;
 
 namespace GardeVo.QuareVik.App.ViewModels;
@@ -232,7 +229,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public Func<CancellationToken, Task<ImportWorkflowMode?>>? RequestImportWorkflowModeAsync { get; set; }
 
-    public Func<CancellationToken, Task<GardeVoImportSelection?>>? ImportFromGardeVoAsync { get; set; }
+    public Func<GardeVoSourceEndpointProfile, CancellationToken, Task<GardeVoImportSelection?>>? ImportFromGardeVoAsync { get; set; }
 
     public Func<CancellationToken, Task<IReadOnlyList<PickedSectionImportFile>?>>? PickCsvSectionFilesAsync { get; set; }
 

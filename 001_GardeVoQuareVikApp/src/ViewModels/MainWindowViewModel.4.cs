@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Avalonia.Media.Imaging;
 using GardeVo.QuareVik.App.Services;
-using GardeVo.QuareVik.App.Services.AppLinks;
 using Duende.IdentityModel.OidcClient;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -74,7 +73,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private ReportData _latestReportData = ReportData.Empty;
     private IReadOnlyList<IReadOnlyDictionary<string, string>> _currentFilteredRows = [];
-    private Dictionary<string, string> _attachmentMatches = [];
+    private IReadOnlyDictionary<string, string> _attachmentMatches = new Dictionary<string, string>();
     /// <summary>
     /// Ordinal comparison, so narrative token keys match only with exact case.
     /// </summary>

@@ -31,19 +31,19 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// Each reversal filter below refilters the list as soon as its value changes.
 	/// </summary>
 	[ObservableProperty]
-	private string _reversalOrder = "Oldest first";
+	private string reversalOrder = "Oldest first";
 
 	partial void OnReversalOrderChanged(string value) => FilterReversals();
 
 	partial void OnUnresolvedReversalsOnlyChanged(bool value) => FilterReversals();
 
 	[ObservableProperty]
-	private string _reversalJournalKind = "All reversals";
+	private string reversalJournalKind = "All reversals";
 
 	partial void OnReversalJournalKindChanged(string value) => FilterReversals();
 
 	[ObservableProperty]
-	private string _reversalSource = "All sources";
+	private string reversalSource = "All sources";
 
 	partial void OnReversalSourceChanged(string value) => FilterReversals();
 
@@ -52,7 +52,7 @@ public partial class MainWindowViewModel : ViewModelBase
 	partial void OnReversalToChanged(DateTime? value) => FilterReversals();
 
 	[ObservableProperty]
-	private string _reversalSearch = "";
+	private string reversalSearch = "";
 
 	partial void OnReversalSearchChanged(string value) => FilterReversals();
 	partial void OnReversalSideChanged(string value)
@@ -87,17 +87,17 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// Each snapshot-audit option below refreshes the audit page as soon as it changes.
 	/// </summary>
 	[ObservableProperty]
-	private string _snapshotAuditSearch = "";
+	private string snapshotAuditSearch = "";
 
 	partial void OnSnapshotAuditSearchChanged(string value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotAuditLayout = "Changes for one date";
+	private string snapshotAuditLayout = "Changes for one date";
 
 	partial void OnSnapshotAuditLayoutChanged(string value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotAuditSection = "All sections";
+	private string snapshotAuditSection = "All sections";
 
 	partial void OnSnapshotAuditSectionChanged(string value) => RefreshAuditPage(true);
 
@@ -108,22 +108,22 @@ public partial class MainWindowViewModel : ViewModelBase
 	partial void OnBankUpdateToChanged(DateTimeOffset? value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotAuditStart = "Earliest available";
+	private string snapshotAuditStart = "Earliest available";
 
 	partial void OnSnapshotAuditStartChanged(string value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotAuditEnd = "Latest available";
+	private string snapshotAuditEnd = "Latest available";
 
 	partial void OnSnapshotAuditEndChanged(string value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotAuditKind = "All changes";
+	private string snapshotAuditKind = "All changes";
 
 	partial void OnSnapshotAuditKindChanged(string value) => RefreshAuditPage(true);
 
 	[ObservableProperty]
-	private string _snapshotHistoryTiming = "Scheduled data dates";
+	private string snapshotHistoryTiming = "Scheduled data dates";
 
 	partial void OnSnapshotHistoryTimingChanged(string value) => RefreshAuditPage(true);
 

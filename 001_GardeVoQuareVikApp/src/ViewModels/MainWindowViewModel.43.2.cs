@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using GardeVo.QuareVik.App.Security;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
@@ -196,7 +195,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // The GL export has an extra precondition: rows come only from a report that is already
         // open, not from one built here.
-        if (!HasGlExceptionReport)
+        if (GlExceptionRows.Count == 0)
         {
             StatusMessage = "Open the GL Exception Report first, then export it.";
             return;
@@ -210,7 +209,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // The flagged rows are copied before the picker is awaited, so the export and the final
         // count use the same set of rows.
-        var flaggedRows = _glExceptionRows.ToList();
+        var flaggedRows = BuildGlExceptionReport().Rows.ToList();
 
         var suggestedName = $"GL_Exceptions_{DateTimeOffset.UtcNow:yyyy-MM-dd}.csv";
         var destination = await PickCsvDestinationAsync(suggestedName, cancellationToken).ConfigureAwait(true);
@@ -227,7 +226,8 @@ public partial class MainWindowViewModel : ViewModelBase
             var data = new TableData
             {
                 Headers = ["Date", "Journal #", "Account Code", "Account Name", "Description", "Source", "Reference", "Amount", "Dr/Cr", "Severity", "Exception Types"],
-                Rows = Array.Empty<IReadOnlyDictionary<string, string>>()
+                Rows = Array.Empty<IReadOnlyDictionary<string, string>>(),
+                PiiColumns = []
             };
 
             var exportRows = flaggedRows

@@ -18,15 +18,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GardeVo.QuareVik.App.Models;
-using GardeVo.QuareVik.App.Exports;
 using GardeVo.QuareVik.Export;
-using GardeVo.QuareVik.Core.Models;
 using GardeVo.QuareVik.Core.Services;
-using GardeVo.QuareVik.Import.Services;
-using GardeVo.QuareVik.Reports.Models.Export;
-using GardeVo.QuareVik.Reports.Services;
-using GardeVo.QuareVik.Reports.Services.PdfRenderers;
 using GardeVo.QuareVik.Storage.Services;
 using Duende.IdentityModel.OidcClient;
 
@@ -319,7 +312,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         AllowAutoRedirect = false,
     });
-    private static readonly IReadOnlyList<HelpArticle> BundledPublishedArticles = LoadBundledPublishedArticles();
+    private static readonly HelpArticle[] BundledPublishedArticles = LoadBundledPublishedArticles();
 
     private void OpenBankSummaryAccountDrillDown(BankSummaryAccountViewModel account) =>
         OpenReportDrillDown(account);

@@ -15,8 +15,6 @@ using Duende.IdentityModel.Jwk;
 using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Results;
 using GardeVo.QuareVik.Core;
-using GardeVo.QuareVik.App.ViewModels.Support;
-using GardeVo.QuareVik.App.Views;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;

@@ -2,10 +2,7 @@ using System.Net.Http;
 using System.IO.Compression;
 using System.Text.Json;
 using Avalonia.Media;
-using GardeVo.QuareVik.Core.Models;
 using GardeVo.QuareVik.Core.Services;
-using GardeVo.QuareVik.Export.Compliance;
-using GardeVo.QuareVik.Import.Services;
 using GardeVo.QuareVik.Storage.Services;
 
 namespace GardeVo.QuareVik.App.ViewModels;

@@ -9,45 +9,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GardeVo.QuareVik.Core.Exceptions;
 using GardeVo.QuareVik.Core.Services;
-using GardeVo.QuareVik.Core.Services.Persistence;
 using GardeVo.QuareVik.App.Services;
-using GardeVo.QuareVik.Export.Services;
-using GardeVo.QuareVik.Import.Abstractions;
-using GardeVo.QuareVik.Import.Models;
-using GardeVo.QuareVik.Reports.BusinessIntelligence;
-using GardeVo.QuareVik.Reports.Controls;
 using GardeVo.QuareVik.Storage.Services;
 using IOFile = System.IO.File;
-using GardeVo.QuareVik.App.Services.Messages.Items;
-using GardeVo.QuareVik.Storage.BusinessIntelligence;
-using GardeVo.QuareVik.Storage.Entities;
-using GardeVo.QuareVik.Storage.Models;
-using GardeVo.QuareVik.Storage.Models.Enums;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Import.Configuration;
-using GardeVo.QuareVik.Import.Enums;
 using GardeVo.QuareVik.Reports;
-using GardeVo.QuareVik.Reports.Controls.Items;
-using GardeVo.QuareVik.Reports.Controls.Items.TrialBalance;
-using GardeVo.QuareVik.Reports.Datasets;
-using GardeVo.QuareVik.Reports.Extraction.Extractors;
-using GardeVo.QuareVik.Reports.Models;
-using GardeVo.QuareVik.Reports.Models.Actions;
-using GardeVo.QuareVik.Reports.ReportModels;
-using GardeVo.QuareVik.Reports.Services;
 using Avalonia.Input.Platform;
-using GardeVo.QuareVik.Import.XmlItems;
-using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.Messaging;
 using GardeVo.QuareVik.Core.Configuration;
-using GardeVo.QuareVik.Core.Models;
-using GardeVo.QuareVik.Import.Dto;
-using GardeVo.QuareVik.Import.Models.Crypto;
-using GardeVo.QuareVik.Storage.Repositories;
 using GardeVo.QuareVik.Storage.Persistence;
-using GardeVo.QuareVik.Storage.Taxonomy;
 using ApplicationException = GardeVo.QuareVik.Core.Exceptions.ApplicationException;
 
 namespace GardeVo.QuareVik.App.ViewModels;
@@ -202,13 +175,37 @@ internal sealed class ProfitAndLossSummaryState(
 /// </summary>
 public class BalanceSheetAccountViewModel
 {
-    public required string Code { get; init; }
+    public BalanceSheetAccountViewModel(
+        string code,
+        string name,
+        string type,
+        string accountClass,
+        decimal balance,
+        int lineCount,
+        IReadOnlyList<IReadOnlyDictionary<string, string>> contributingRecords)
+    {
+        Code = code;
+        Name = name;
+        Type = type;
+        AccountClass = accountClass;
+        BalanceLabel = balance.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
+        LineCountLabel = lineCount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        ContributingRecords = contributingRecords;
+    }
 
-    public required string Name { get; init; }
+    public string Code { get; }
 
-    public required string Type { get; init; }
+    public string Name { get; }
 
-    public required string BalanceLabel { get; init; }
+    public string Type { get; }
+
+    public string AccountClass { get; }
+
+    public string BalanceLabel { get; }
+
+    public string LineCountLabel { get; }
+
+    public IReadOnlyList<IReadOnlyDictionary<string, string>> ContributingRecords { get; }
 }
 
 public partial class MainWindowViewModel : ViewModelBase

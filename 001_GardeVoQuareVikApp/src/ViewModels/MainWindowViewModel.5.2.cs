@@ -25,13 +25,13 @@ public partial class MainWindowViewModel : ViewModelBase
         string sourceXml = BuildDemoSourceXml();
         WorkspaceSaveResult saveResult = await SaveEncryptedWorkspaceAsync(
             reportData,
-            displayName: "QuareVik Demo Workspace",
-            fileName: "quarevik-demo.xml",
+            "QuareVik Demo Workspace",
+            "quarevik-demo.xml",
             cancellationToken,
             sourceXml: sourceXml,
-            sourceDescription: "Demo workspace",
-            fileSizeBytes: 1,
-            classificationSummary: "Bundled demo data").ConfigureAwait(true);
+            importKind: "Demo workspace",
+            snapshotCount: 1,
+            latestImportSummary: "Bundled demo data").ConfigureAwait(true);
         _currentWorkspaceDatabasePath = saveResult.DatabasePath;
         _currentWorkspacePassphrase = saveResult.Passphrase;
 
@@ -168,29 +168,4 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusMessage = $"Opened workspace with {reportData.TableCount:N0} tables and {reportData.TotalRows:N0} rows.";
     }
 
-    public void LoadReportData(ReportData reportData, string workspaceName, string workspaceState, IReadOnlyDictionary<string, IReadOnlyDictionary<string, IReadOnlyList<RecordVersion>>>? timeline = null, string? sourceXml = null)
-    {
-        // The PII policy is applied before the data is stored, so the latest data and every
-        // snapshot view derived from it start from the policy-applied tables.
-        reportData = PiiFieldPolicy.Apply(reportData);
-        // Loading any workspace leaves protected-package mode. The attachment links and matches
-        // are reset below because they belong to the previous workspace.
-        ClearProtectedPackageMode();
-        _latestReportData = reportData;
-        CurrentReportData = reportData;
-        _currentBatchTimeline = timeline;
-        HasReportData = reportData.TableCount > 0;
-        _attachmentMatches = new Dictionary<string, string>();
-        SetSourceXml(sourceXml);
-        LinkedAttachmentFolder = "No folder linked";
-        AttachmentLinkSummary = "Link the exported GardeVo/Xero attachment folder to open local evidence files.";
-        SelectedAttachmentPath = "";
-        WorkspaceName = workspaceName;
-        WorkspaceState = workspaceState;
-        // Snapshot options are refreshed before the report surfaces, and that refresh resets the
-        // selection to "Latest" without triggering a rebuild. The surfaces are then built once
-        // from the latest data.
-        RefreshSnapshotOptions(reportData, timeline);
-        RefreshReportSurfaces(reportData);
-    }
 }

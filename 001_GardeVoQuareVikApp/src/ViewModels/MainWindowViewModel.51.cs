@@ -14,13 +14,11 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using GardeVo.QuareVik.App.Authorization;
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
 using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
-using GardeVo.QuareVik.Storage.Repositories;
 using Duende.IdentityModel.OidcClient;
 using Duende.IdentityModel.OidcClient.Browser;
 
@@ -39,9 +37,6 @@ public partial class MainWindowViewModel : ViewModelBase
         PaymentPerformanceReport,
         TransactionChainReport
     }
-
-    public string CsvExportSummary =>
-        $"{CsvExportProfile.ModelVersion}. {CsvExportProfile.PiiMaskingPolicyVersion}. Leadership, Finance, Admin, and PM roles can export masked or full-detail CSV files depending on PII visibility. PM stays on the project landing page and only enters protected workflows, diagnostics, logs, and exports after Admin grants Protected PM Security Access.";
 
     public async Task ExportPaymentPerformanceCsvAsync(CancellationToken cancellationToken)
     {

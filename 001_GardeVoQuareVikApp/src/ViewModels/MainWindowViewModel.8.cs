@@ -340,9 +340,9 @@ public partial class MainWindowViewModel
                 "Batch XML Import",
                 $"Batch Import ({result.Snapshots.Count} snapshots)",
                 cancellationToken,
-                sourceType: "Batch XML import",
+                importKind: "Batch XML import",
                 snapshotCount: result.Snapshots.Count,
-                snapshotSummary: $"{result.Snapshots.Count:N0} snapshots imported").ConfigureAwait(true);
+                latestImportSummary: $"{result.Snapshots.Count:N0} snapshots imported").ConfigureAwait(true);
             // The workspace path and passphrase must be set before the persist calls below,
             // because those methods open the store through these fields; in the other order the
             // batch summary and receipt would go to the previous workspace, or be skipped when

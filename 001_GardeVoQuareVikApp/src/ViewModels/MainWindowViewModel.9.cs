@@ -7,7 +7,6 @@ using GardeVo.QuareVik.App.Services;
 using Avalonia.Media;
 using GardeVo.QuareVik.Core;
 using GardeVo.QuareVik.Export;
-using GardeVo.QuareVik.Import.Desktop;
 using GardeVo.QuareVik.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -720,8 +719,8 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             var generated = await _narrativeAiStoryService.GenerateStoryAsync(
                 NarrativeOpenAiKey,
-                prompt.Value.Instructions,
-                prompt.Value.Packet,
+                prompt.Value.SystemPrompt,
+                prompt.Value.UserPrompt,
                 token =>
                 {
                     // Streamed tokens are appended as they arrive. The text was cleared just
@@ -737,7 +736,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 NarrativeStoryText = generated;
 
             NarrativeStoryStatus = "Story generated";
-            StatusMessage = "Generated Narrative Timeline AI story for " + prompt.Value.AudienceName + ".";
+            StatusMessage = "Generated Narrative Timeline AI story for " + prompt.Value.Mode + ".";
         }
         catch (OperationCanceledException)
         {
