@@ -36,7 +36,7 @@ public class App : Application
     /// <summary>
     /// Sets up dependency injection container
     /// </summary>
-    private static ServiceProvider InitContainer()
+    internal static ServiceProvider InitContainer()
     {
         // Sources added later override earlier ones, so command-line arguments win over
         // environment variables, which win over the development file, which wins over
@@ -143,7 +143,7 @@ public class App : Application
     /// <summary>
     /// Runs application data storage setup tasks in the background
     /// </summary>
-    private static async Task RunStartupCheckAsync(ILoggerService logger)
+    internal static async Task RunStartupCheckAsync(ILoggerService logger)
     {
         try
         {

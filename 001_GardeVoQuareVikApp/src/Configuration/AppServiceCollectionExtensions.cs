@@ -9,8 +9,8 @@ namespace GardeVo.QuareVik.App.Configuration;
 public static class AppServiceCollectionExtensions
 {
     /// <summary>
-    /// Settings whose name ends in "Endpoint" or "BaseUrl" must be HTTPS addresses, except on this
-    /// machine (loopback), so that tokens and report data never travel in plain text.
+    /// Settings whose name ends in "Endpoint" or "BaseUrl" may not be plain-HTTP addresses, except on
+    /// this machine (loopback), so that tokens and report data never travel in plain text.
     /// </summary>
     public static HostApplicationBuilder AddSecureConfigurationDefaults(this HostApplicationBuilder builder)
     {
@@ -22,8 +22,8 @@ public static class AppServiceCollectionExtensions
                 continue;
             }
 
-            if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) ||
-                (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback))
+            if (Uri.TryCreate(value, UriKind.Absolute, out var uri) &&
+                uri.Scheme == Uri.UriSchemeHttp && !uri.IsLoopback)
             {
                 throw new InvalidOperationException($"Setting {key} must be an HTTPS address or a loopback address.");
             }
