@@ -37,10 +37,15 @@ public static class GardeVoSourceEndpointCatalog
         "AU",
         "xb-v31-au-production",
         new Uri("https://api.au.evidence.example/"));
+    /// <summary>
+    /// Moves the local development profile to another address, such as a stand-in server on
+    /// http://127.0.0.1:&lt;port&gt;/; read once, when the catalog is first used.
+    /// </summary>
+    public const string LocalEndpointUrlEnvironmentVariable = "GARDEVO_QUAREVIK_LOCAL_ENDPOINT_URL";
     public static GardeVoSourceEndpointProfile NzLocalDevelopment { get; } = new(
         "NZ",
         "xb-v3-accounts101-local",
-        new Uri("https://api.a101.xb.v3.gardevo.localhost/"),
+        new Uri(Environment.GetEnvironmentVariable(LocalEndpointUrlEnvironmentVariable) ?? "https://api.a101.xb.v3.gardevo.localhost/"),
         "local development");
     public static IReadOnlyList<GardeVoSourceEndpointProfile> ProductionProfiles { get; } =
         [UkProduction, NzProduction, AuProduction];
