@@ -25,6 +25,9 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<GardeVoImportSelection?> RequestGardeVoImportAsync(CancellationToken cancellationToken)
     {
+        // Its dialog, controls and layout moved to src/MainWindow.Dialogs.cs, built on the dialog
+        // state of MainWindow.4; these handlers are another version's (GardeVoOidcSession,
+        // SignedInGardeVoAccount, GardeVoOrganisation.SchemaVersion), which nothing holds.
         SignedInGardeVoAccount? signedIn = null;
         GardeVoImportSelection? result = null;
 

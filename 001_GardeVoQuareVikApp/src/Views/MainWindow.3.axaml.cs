@@ -15,6 +15,8 @@ namespace GardeVo.QuareVik.App.Views;
 
 public partial class MainWindow : Window
 {
+    // The rest moved to src/MainWindow.Files.cs. The resolver stands in src/MainWindow.axaml.cs;
+    // the GardeVo dialog makes its own service for the chosen server.
     private static readonly BatchImportSourceResolver BatchImportSourceResolver = new();
     private static readonly GardeVoPartnerImportService GardeVoPartnerImportService = new(null, null, null);
 }
