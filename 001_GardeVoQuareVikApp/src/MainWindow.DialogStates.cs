@@ -35,28 +35,11 @@ public partial class MainWindow : Window
         public ProgressBar ProgressBar = null!;
         public Button SignInButton = null!;
         public Button CancelButton = null!;
-        public ComboBox ServerPicker = null!;
         /// <summary>
-        /// The chosen server and a service whose authority is its API base address; both change
-        /// with the server picker.
+        /// The server imported from and a service whose authority is its API base address.
         /// </summary>
         public GardeVoSourceEndpointProfile Profile = null!;
         public GardeVoPartnerImportService GardeVoPartnerImportService = null!;
-
-        /// <summary>
-        /// Each server signs in on its own, so a change of server drops the tokens and
-        /// organisations of the last one.
-        /// </summary>
-        internal void ServerPicker_SelectionChanged(object? sender, SelectionChangedEventArgs e)
-        {
-            if (ServerPicker.SelectedItem is not GardeVoSourceEndpointProfile profile) { return; }
-            Profile = profile;
-            GardeVoPartnerImportService = new(profile.ApiBaseUri);
-            Tokens = null;
-            Organisations.Clear();
-            AccountStatus.Text = "Not signed in";
-            SetBusy(false);
-        }
 
         internal void OrganisationPicker_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
@@ -168,7 +151,6 @@ public partial class MainWindow : Window
         {
             ProgressBar.IsVisible = isBusy;
             SignInButton.IsEnabled = !isBusy;
-            ServerPicker.IsEnabled = !isBusy;
             OrganisationPicker.IsEnabled = !isBusy && Organisations.Count > 0;
             ImportButton.IsEnabled = !isBusy && Tokens is not null
                     && OrganisationPicker.SelectedItem is GardeVoOrganisation;

@@ -22,8 +22,7 @@ public partial class MainWindow : Window
     /// Shows a modal dialog that signs in to a GardeVo server through the system browser, lists
     /// the account's connected organisations, downloads the chosen one's latest audited pack and
     /// returns its files with the receipt, or null when nothing was imported or the token was
-    /// cancelled. The servers are the catalog's; the profile passed in is chosen first, and a null
-    /// profile starts on the catalog's first.
+    /// cancelled. The server is the profile passed in, or one the catalog picks.
     /// </summary>
     private async Task<GardeVoImportSelection?> RequestGardeVoImportAsync(GardeVoSourceEndpointProfile? profile, CancellationToken cancellationToken)
     {
@@ -39,7 +38,11 @@ public partial class MainWindow : Window
         };
 
         var organisations = new ObservableCollection<GardeVoOrganisation>();
-        var profiles = GardeVoSourceEndpointCatalog.SelectableProfiles(GardeVoSourceEndpointCatalog.LocalDevelopmentEnabled);
+        // A receipt's profile comes first; without one, the local development profile when the
+        // catalog enables it, else the catalog's first production server.
+        profile ??= GardeVoSourceEndpointCatalog.SelectableProfiles(GardeVoSourceEndpointCatalog.LocalDevelopmentEnabled)
+            .FirstOrDefault(item => item == GardeVoSourceEndpointCatalog.NzLocalDevelopment)
+            ?? GardeVoSourceEndpointCatalog.ProductionProfiles[0];
 
         var title = new TextBlock { Text = "Import from GardeVo", FontSize = 22, FontWeight = FontWeight.Bold };
         var subtitle = new TextBlock
@@ -70,12 +73,6 @@ public partial class MainWindow : Window
             Padding = new Thickness(14, 8)
         };
         var cancelButton = new Button { Content = "Cancel", HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(14, 8) };
-        var serverPicker = new ComboBox
-        {
-            // A profile from an earlier receipt that the catalog does not list is offered first.
-            ItemsSource = profile is null || profiles.Contains(profile) ? profiles : [profile, .. profiles],
-            HorizontalAlignment = HorizontalAlignment.Stretch
-        };
 
         var state = new GardeVoImportDialogState
         {
@@ -89,10 +86,9 @@ public partial class MainWindow : Window
             ProgressBar = progressBar,
             SignInButton = signInButton,
             CancelButton = cancelButton,
-            ServerPicker = serverPicker
+            Profile = profile,
+            GardeVoPartnerImportService = new(profile.ApiBaseUri)
         };
-        serverPicker.SelectionChanged += state.ServerPicker_SelectionChanged;
-        serverPicker.SelectedItem = profile ?? profiles[0];
         organisationPicker.SelectionChanged += state.OrganisationPicker_SelectionChanged;
         signInButton.Click += state.SignInButton_Click;
         importButton.Click += state.ImportButton_Click;
@@ -118,20 +114,6 @@ public partial class MainWindow : Window
                         Margin = new Thickness(0, 24, 0, 20),
                         Children =
                         {
-                            new Border
-                            {
-                                Classes = { "card" },
-                                Padding = new Thickness(16),
-                                Child = new StackPanel
-                                {
-                                    Spacing = 10,
-                                    Children =
-                                    {
-                                        new TextBlock { Text = "GardeVo server", FontWeight = FontWeight.Bold },
-                                        serverPicker
-                                    }
-                                }
-                            },
                             new Border
                             {
                                 Classes = { "card" },
