@@ -10,7 +10,7 @@ namespace GardeVo.QuareVik.App.Views.Features {
             this.SectionFilter.PropertyChanged += this.RestoreFilterSelection;
         }
         
-        private static void RestoreFilterSelection(object? sender, AvaloniaPropertyChangedEventArgs change) {
+        private void RestoreFilterSelection(object? sender, AvaloniaPropertyChangedEventArgs change) {
             if (sender is not ComboBox combo || 
                 change.Property != ItemsControl.ItemsSourceProperty) {
                 return;
