@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace GardeVo.QuareVik.App.Controls;
 
 public partial class NotificationOverlay : UserControl

@@ -1,5 +1,6 @@
+using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
-using GardeVo.QuareVik.Storage.FileItems;
 
 namespace GardeVo.QuareVik.App.Converters;
 

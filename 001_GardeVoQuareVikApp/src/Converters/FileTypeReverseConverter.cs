@@ -1,3 +1,5 @@
+using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 
 namespace GardeVo.QuareVik.App.Converters;

@@ -1,5 +1,4 @@
 using GardeVo.QuareVik.App.Messages;
-using GardeVo.QuareVik.App.ViewModels.Storage;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace GardeVo.QuareVik.App.Views;
 
 public partial class StartupView : UserControl
