@@ -607,6 +607,21 @@ public partial class MainWindowViewModel : ViewModelBase
         ProfitAndLossSummary = report.Totals.RevenueAccounts == 0 && report.Totals.ExpenseAccounts == 0
             ? "No revenue or expense journal lines found."
             : $"{report.Totals.RevenueAccounts:N0} revenue accounts and {report.Totals.ExpenseAccounts:N0} expense accounts.";
+        HasProfitAndLossIncomeAccounts = ProfitAndLossRevenueAccounts.Count > 0;
+        HasNoProfitAndLossIncomeAccounts = !HasProfitAndLossIncomeAccounts;
+        HasProfitAndLossExpenseAccounts = ProfitAndLossExpenseAccounts.Count > 0;
+        HasNoProfitAndLossExpenseAccounts = !HasProfitAndLossExpenseAccounts;
+        ProfitAndLossState = report.Totals.NetProfit > 0 ? "Profit" : report.Totals.NetProfit < 0 ? "Loss" : "Break-even";
+        ProfitAndLossCheckLabel = $"Net Operating Profit {ProfitAndLossNetProfit} = Sales {ProfitAndLossRevenue} - Expenses {ProfitAndLossExpenses}";
+        // A blank From or To date is shown as the first or last journal date the report covers.
+        var lineDates = report.RevenueAccounts.Concat(report.ExpenseAccounts)
+            .SelectMany(account => account.ContributingLines)
+            .Select(line => ParseIsoDate(Value(line, "JournalDate")))
+            .OfType<DateTime>()
+            .ToList();
+        ProfitAndLossPeriodCoverage = "Period: " +
+            FirstNonEmpty(ProfitAndLossDateFrom, lineDates.Count > 0 ? DateKey(lineDates.Min()) : "", "start") + " to " +
+            FirstNonEmpty(ProfitAndLossDateTo, lineDates.Count > 0 ? DateKey(lineDates.Max()) : "", "end");
 
         // Comparison
         RefreshProfitAndLossCompare(report, sourceTypes);

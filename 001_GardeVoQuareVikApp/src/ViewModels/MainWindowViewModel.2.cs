@@ -327,6 +327,8 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HeaderRecordCountText))]
     [NotifyPropertyChangedFor(nameof(HeaderTableCountText))]
+    [NotifyPropertyChangedFor(nameof(MappingSummary))]
+    [NotifyPropertyChangedFor(nameof(ReviewHint))]
     private ReportData currentReportData;
 
     [ObservableProperty]
@@ -350,6 +352,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HeaderTableCountText))]
     [NotifyPropertyChangedFor(nameof(HasNoReportData))]
     [NotifyPropertyChangedFor(nameof(ShowGettingStartedBanner))]
+    [NotifyPropertyChangedFor(nameof(HasDashboardData))]
     private bool hasReportData;
 
     [ObservableProperty]
@@ -780,19 +783,45 @@ public partial class MainWindowViewModel : ViewModelBase
     private string profitAndLossSummary;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProfitAndLossSalesTotal))]
     private string profitAndLossRevenue;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProfitAndLossOperatingExpensesTotal))]
     private string profitAndLossExpenses;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProfitAndLossNetOperatingProfit))]
     private string profitAndLossNetProfit;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProfitAndLossIncomeAccountCountText))]
     private string profitAndLossRevenueAccountCount;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProfitAndLossExpenseAccountCountText))]
     private string profitAndLossExpenseAccountCount;
+
+    [ObservableProperty]
+    private string profitAndLossState;
+
+    [ObservableProperty]
+    private string profitAndLossPeriodCoverage;
+
+    [ObservableProperty]
+    private string profitAndLossCheckLabel;
+
+    [ObservableProperty]
+    private bool hasProfitAndLossIncomeAccounts;
+
+    [ObservableProperty]
+    private bool hasNoProfitAndLossIncomeAccounts;
+
+    [ObservableProperty]
+    private bool hasProfitAndLossExpenseAccounts;
+
+    [ObservableProperty]
+    private bool hasNoProfitAndLossExpenseAccounts;
 
     [ObservableProperty]
     private string profitAndLossDateFrom;

@@ -133,6 +133,22 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public ObservableCollection<ProfitAndLossAccountViewModel> ProfitAndLossExpenseAccounts { get; }
 
+    /// <summary>
+    /// The window's names for the profit-and-loss figures: income is the revenue list, sales the
+    /// revenue total, and the operating figures the expense and net profit totals.
+    /// </summary>
+    public ObservableCollection<ProfitAndLossAccountViewModel> ProfitAndLossIncomeAccounts => ProfitAndLossRevenueAccounts;
+
+    public string ProfitAndLossSalesTotal => ProfitAndLossRevenue;
+
+    public string ProfitAndLossOperatingExpensesTotal => ProfitAndLossExpenses;
+
+    public string ProfitAndLossNetOperatingProfit => ProfitAndLossNetProfit;
+
+    public string ProfitAndLossIncomeAccountCountText => $"{ProfitAndLossRevenueAccountCount} income accounts";
+
+    public string ProfitAndLossExpenseAccountCountText => $"{ProfitAndLossExpenseAccountCount} expense accounts";
+
     public ObservableCollection<ProfitAndLossMonthlyViewModel> ProfitAndLossMonthlyRows { get; }
 
     public ObservableCollection<string> ProfitAndLossSourceTypes { get; }
@@ -313,6 +329,25 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool HasNoReportData => !HasReportData;
 
     public bool ShowGettingStartedBanner => HasNoReportData && !IsGettingStartedDismissed;
+
+    public bool HasDashboardData => HasReportData;
+
+    /// <summary>
+    /// The sections the loaded workspace was mapped into, with their record counts.
+    /// </summary>
+    public string MappingSummary => CurrentReportData.TableCount == 0
+        ? "No sections mapped."
+        : $"{CurrentReportData.TableCount:N0} sections mapped: " + string.Join(", ", CurrentReportData.Tables
+            .OrderBy(table => table.Key, StringComparer.Ordinal)
+            .Select(table => $"{table.Key} ({table.Value.Rows.Count:N0})")) + ".";
+
+    /// <summary>
+    /// The reports read Accounts with Journals or JournalLines, so the hint names what is missing.
+    /// </summary>
+    public string ReviewHint => CurrentReportData.Tables.ContainsKey("Accounts") &&
+        (CurrentReportData.Tables.ContainsKey("Journals") || CurrentReportData.Tables.ContainsKey("JournalLines"))
+        ? "Review the figures with the Balance Sheet, Profit and Loss and Trial Balance reports below."
+        : "The reports need an Accounts section and a Journals or JournalLines section; open a folder that has them to review the figures.";
 
     public string HeaderWorkspaceName => string.IsNullOrWhiteSpace(WorkspaceName) ? "No workspace loaded" : WorkspaceName;
 

@@ -199,6 +199,9 @@ public partial class MainWindowViewModel : ViewModelBase
         hasNoBalanceSheetAssets = true;
         hasNoBalanceSheetLiabilities = true;
         hasNoBalanceSheetEquity = true;
+        // Likewise for the two profit-and-loss lists.
+        hasNoProfitAndLossIncomeAccounts = true;
+        hasNoProfitAndLossExpenseAccounts = true;
         AttachmentReportRows = [];
         AttachmentFolderBrowserRows = [];
         AttachmentReportSections = [];
@@ -400,6 +403,9 @@ public partial class MainWindowViewModel : ViewModelBase
         profitAndLossExpensesVariance = "0.0%";
         profitAndLossNetProfitVariance = "0.0%";
         profitAndLossCompareSummary = "Compare mode is off.";
+        profitAndLossState = "Break-even";
+        profitAndLossPeriodCoverage = "Period: start to end";
+        profitAndLossCheckLabel = "Net Operating Profit 0.00 = Sales 0.00 - Expenses 0.00";
         balanceSheetSummary = "Import journals and accounts to calculate balance sheet.";
         balanceSheetAssetsTotal = "0.00";
         balanceSheetLiabilitiesTotal = "0.00";
@@ -743,6 +749,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // reconnect or status change raised during start-up then reaches this view model.
         GardeVoConnection.ReconnectRequestedAsync = ImportGardeVoAsync;
         GardeVoConnection.ConnectionStatusChangedAsync = PersistGardeVoConnectionStatusAsync;
+        // The dashboard's commands are created before the recent list loads below.
+        InitializeDashboardActionCommands();
         // Starts the builder with one blank condition, so the advanced search form is never empty.
         AdvancedSearchConditions.Add(new AdvancedSearchConditionViewModel());
         // The preference loaders run after every default above is set. Anything they restore
