@@ -1,5 +1,10 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GardeVo.QuareVik.App.ViewModels;
+using GardeVo.QuareVik.App.Views.Features;
 
 namespace GardeVo.QuareVik.Tests.App;
 
@@ -244,5 +249,37 @@ public sealed class WindowViewModelTests : IDisposable
         Assert.Empty(other.RecentWorkspaces);
         Assert.False(File.Exists(databasePath));
         Assert.False(other.HasDashboardData);
+    }
+
+    /// <summary>
+    /// The window itself, laid out over a loaded workspace with a recent entry and the trial
+    /// balance showing, so every binding of its templates is built.
+    /// </summary>
+    [AvaloniaFact]
+    public void TheWindowShowsTheRecentListAndTheTrialBalanceView()
+    {
+        var viewModel = NewWindowViewModel();
+        var open = viewModel.OpenDashboardCommand!.ExecuteAsync(null);
+        while (!open.IsCompleted)
+        {
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        open.GetAwaiter().GetResult();
+        viewModel.ShowTrialBalanceReportCommand!.Execute(null);
+        var windowType = typeof(MainWindowViewModel).Assembly.GetType("GardeVo.QuareVik.App.MainWindow")!;
+        var window = (Window)Activator.CreateInstance(windowType, nonPublic: true)!;
+        window.DataContext = viewModel;
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var trialBalanceView = window.GetVisualDescendants().OfType<TrialBalanceView>().Single();
+        Assert.True(trialBalanceView.IsEffectivelyVisible);
+        Assert.Same(viewModel.TrialBalanceFeature, trialBalanceView.DataContext);
+        var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+        Assert.Contains(Path.GetFileName(_csvFolder), texts);
+        Assert.Contains("2,000.00", texts);
+        Assert.Contains("Business Bank", texts);
+        window.Close();
     }
 }
