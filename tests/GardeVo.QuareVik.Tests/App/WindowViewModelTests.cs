@@ -62,7 +62,7 @@ public sealed class WindowViewModelTests : IDisposable
         PickAttachmentFolderAsync = _ => Task.FromResult<string?>(_csvFolder)
     };
 
-    [Fact]
+    [AvaloniaFact]
     public async Task OpenDashboardBuildsAWorkspaceFromTheFolderCsvFiles()
     {
         var viewModel = NewWindowViewModel();
@@ -79,7 +79,7 @@ public sealed class WindowViewModelTests : IDisposable
         Assert.True(viewModel.IsDashboardSurfaceVisible);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task EachReportButtonShowsItsReportWithTheFigures()
     {
         var viewModel = NewWindowViewModel();
@@ -122,7 +122,7 @@ public sealed class WindowViewModelTests : IDisposable
         Assert.Equal("Balanced", viewModel.TrialBalanceFeature.State);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ExportCsvWritesTheBalanceSheetToThePickedDestination()
     {
         var viewModel = NewWindowViewModel();
@@ -150,7 +150,7 @@ public sealed class WindowViewModelTests : IDisposable
         Assert.Equal("Exported 3 balance sheet rows to CSV.", viewModel.StatusMessage);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task MetadataSavesIntoTheWorkspaceAndRefusesABadDate()
     {
         var viewModel = NewWindowViewModel();
@@ -200,7 +200,7 @@ public sealed class WindowViewModelTests : IDisposable
         Assert.True(reopened.IsGardeVoMetadataSurfaceVisible);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task RecentWorkspacesRefreshOpenRevealRenameAndDelete()
     {
         // A second folder with the same files: each opened folder gets its own workspace.
