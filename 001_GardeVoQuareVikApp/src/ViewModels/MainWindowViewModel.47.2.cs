@@ -339,7 +339,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void ApplyBusinessDefaultsAgain()
     {
-        SetGardeVoMetadata(BuildBusinessDefaults(GardeVoMetadata ?? ReadGardeVoMetadata(CurrentReportData) ?? new GardeVoMetadata()));
+        SetGardeVoMetadata(BuildBusinessDefaults(ReadGardeVoMetadata(CurrentReportData) ?? new GardeVoMetadata()));
         OpenGardeVoMetadata();
         StatusMessage = "Business defaults applied from the organisation details.";
     }

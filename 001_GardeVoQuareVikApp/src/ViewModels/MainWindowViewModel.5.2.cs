@@ -23,6 +23,10 @@ public partial class MainWindowViewModel : ViewModelBase
 
         ReportData reportData = BuildDemoReportData();
         string sourceXml = BuildDemoSourceXml();
+        // The save writes into the open workspace while one is set, so it is let go here and
+        // the demo gets a workspace of its own.
+        _currentWorkspaceDatabasePath = null;
+        _currentWorkspacePassphrase = null;
         WorkspaceSaveResult saveResult = await SaveEncryptedWorkspaceAsync(
             reportData,
             "QuareVik Demo Workspace",

@@ -62,6 +62,18 @@ public sealed class WindowViewModelTests : IDisposable
         PickAttachmentFolderAsync = _ => Task.FromResult<string?>(_csvFolder)
     };
 
+    private string CreateSecondFolder()
+    {
+        var secondFolder = Path.Combine(_csvFolder, "Second Extract");
+        Directory.CreateDirectory(secondFolder);
+        foreach (var file in Directory.GetFiles(_csvFolder, "*.csv"))
+        {
+            File.Copy(file, Path.Combine(secondFolder, Path.GetFileName(file)));
+        }
+
+        return secondFolder;
+    }
+
     [AvaloniaFact]
     public async Task OpenDashboardBuildsAWorkspaceFromTheFolderCsvFiles()
     {
@@ -201,15 +213,47 @@ public sealed class WindowViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task TheDemoLoadedOverAnOpenWorkspaceGetsAWorkspaceOfItsOwn()
+    {
+        var viewModel = NewWindowViewModel();
+        await viewModel.OpenDashboardCommand!.ExecuteAsync(null);
+        var folderWorkspace = Assert.Single(viewModel.RecentWorkspaces).DatabasePath;
+
+        await viewModel.LoadDemoWorkspaceCommand.ExecuteAsync(null);
+
+        Assert.Equal("QuareVik Demo Workspace", viewModel.WorkspaceName);
+        Assert.Equal(2, viewModel.RecentWorkspaces.Count);
+        Assert.NotEqual(folderWorkspace, viewModel.RecentWorkspaces[0].DatabasePath);
+        var reopened = NewWindowViewModel();
+        await reopened.OpenRecentWorkspaceCommand.ExecuteAsync(reopened.RecentWorkspaces.Single(recent => recent.DatabasePath == folderWorkspace));
+        Assert.Equal(Path.GetFileName(_csvFolder), reopened.WorkspaceName);
+        Assert.Equal("500.00", reopened.ProfitAndLossSalesTotal);
+    }
+
+    [AvaloniaFact]
+    public async Task BusinessDefaultsInASecondWorkspaceDoNotTakeTheFirstOnesMetadata()
+    {
+        var viewModel = NewWindowViewModel();
+        await viewModel.OpenDashboardCommand!.ExecuteAsync(null);
+        viewModel.EditGardeVoMetadataCommand!.Execute(null);
+        viewModel.GardeVoMetadata!.ReviewerFirstName = "Rua";
+        viewModel.GardeVoMetadata.ScopePeriodStart = "2025-01-01";
+        await viewModel.SaveGardeVoMetadataCommand!.ExecuteAsync(null);
+
+        var secondFolder = CreateSecondFolder();
+        viewModel.PickAttachmentFolderAsync = _ => Task.FromResult<string?>(secondFolder);
+        await viewModel.OpenDashboardCommand.ExecuteAsync(null);
+        viewModel.ApplyBusinessDefaultsAgainCommand.Execute(null);
+
+        Assert.Equal("", viewModel.GardeVoMetadata!.ReviewerFirstName);
+        Assert.Equal("", viewModel.GardeVoMetadata.ScopePeriodStart);
+    }
+
+    [AvaloniaFact]
     public async Task RecentWorkspacesRefreshOpenRevealRenameAndDelete()
     {
         // A second folder with the same files: each opened folder gets its own workspace.
-        var secondFolder = Path.Combine(_csvFolder, "Second Extract");
-        Directory.CreateDirectory(secondFolder);
-        foreach (var file in Directory.GetFiles(_csvFolder, "*.csv"))
-        {
-            File.Copy(file, Path.Combine(secondFolder, Path.GetFileName(file)));
-        }
+        var secondFolder = CreateSecondFolder();
 
         var viewModel = NewWindowViewModel();
         await viewModel.OpenDashboardCommand!.ExecuteAsync(null);
