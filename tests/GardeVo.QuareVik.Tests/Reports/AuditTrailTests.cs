@@ -92,6 +92,25 @@ public class AuditTrailTests
     }
 
     [Fact]
+    public void TransactionTrail_APaymentIsTracedByItsOwnIdNotTheInvoiceItPays()
+    {
+        var data = Make.Report(
+            ("Invoices", Make.Table("InvoiceID|Type|Status|InvoiceNumber|Date|Total|AmountDue", "i3|ACCREC|PAID|INV-3|2024-01-22|150|0")),
+            ("Payments", Make.Table("PaymentID|InvoiceID|Reference|Date|Amount|PaymentType",
+                "p3|i3|Pay 3|2024-01-25|150|ACCRECPAYMENT",
+                "p4||Stray|2024-02-01|30|ACCRECPAYMENT")),
+            ("Journals", Make.Table("XeroId|SourceID|JournalNumber|JournalDate|NetAmount",
+                "j1|i3|1|2024-01-22|150",
+                "j2|p3|2|2024-01-25|150")));
+
+        var report = new TransactionTrailService().Build(data, "", Make.Set(), Make.Set(), "accounting");
+
+        Assert.Equal([("inv-i3", "complete"), ("pay-p4", "orphaned")], report.Chains.Select(c => (c.Id, c.Status)));
+        Assert.Equal([0, 1], report.Chains[0].Nodes.Where(n => n.Section == "Journals").Select(n => n.RowIndex).Order());
+        Assert.Equal(["Payments"], report.Chains[1].Nodes.Select(n => n.Section));
+    }
+
+    [Fact]
     public void TransactionTrail_StatusTypeAndSearchFiltersNarrowOnlyTheList()
     {
         var report = new TransactionTrailService().Build(TrailData(), "acme", Make.Set("orphaned"), Make.Set("sales", "bank"));

@@ -1,5 +1,6 @@
 using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.Core;
+using GardeVo.QuareVik.Import;
 
 namespace GardeVo.QuareVik.Tests.Reports;
 
@@ -79,6 +80,27 @@ public class ReviewReportTests
         Assert.Equal(("Loose", 5), (Assert.Single(fuel.Groups).OptionName, fuel.TotalGroups));
         var none = service.Build(ReportData.Empty, "", Make.Set());
         Assert.Equal((0, 0, 0m), (none.TotalGroups, none.TotalSlots, none.TotalAmount));
+    }
+
+    [Fact]
+    public void TrackingUsage_MapsTheOptionsOfAnImportedBackupToTheirCategory()
+    {
+        const string backup = """
+            <Backup>
+              <TrackingCategories>
+                <TrackingCategory><TrackingCategoryID>tc1</TrackingCategoryID><Name>Region</Name><Status>ACTIVE</Status>
+                  <Options><Option><TrackingOptionID>o1</TrackingOptionID><Name>North</Name></Option></Options></TrackingCategory>
+              </TrackingCategories>
+              <Invoices><Invoice><InvoiceID>i1</InvoiceID><InvoiceNumber>INV-1</InvoiceNumber>
+                <LineItems><LineItem><LineAmount>100</LineAmount><TrackingOption1Id>o1</TrackingOption1Id><TrackingOption1Name>North</TrackingOption1Name></LineItem></LineItems>
+              </Invoice></Invoices>
+            </Backup>
+            """;
+        var data = new ReportImportService(maxBytes: 1024 * 1024).ParseXmlToReportData(backup);
+
+        var group = Assert.Single(new TrackingUsageService().Build(data, "", Make.Set()).Groups);
+
+        Assert.Equal(("o1", "North", "Region"), (group.OptionId, group.OptionName, group.CategoryName));
     }
 
     private static ReportData BackDatedData() => Make.Report(

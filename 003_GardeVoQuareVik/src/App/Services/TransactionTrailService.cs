@@ -1128,16 +1128,17 @@ public sealed class TransactionTrailService
 
     /// <summary>
     /// The first of these columns present in the row is the id, even when its value is blank. Later
-    /// names are only tried when a column is absent.
+    /// names are only tried when a column is absent. PaymentID comes before InvoiceID because a
+    /// payment row also carries the id of the invoice it pays.
     /// </summary>
     private static string RecordId(IReadOnlyDictionary<string, string> row)
     {
         return FirstValue(row,
             "XeroId",
             "Id",
+            "PaymentID",
             "InvoiceID",
             "CreditNoteID",
-            "PaymentID",
             "ReceiptID",
             "OverpaymentID",
             "PrepaymentID",
