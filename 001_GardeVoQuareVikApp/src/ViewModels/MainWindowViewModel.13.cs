@@ -518,7 +518,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         // The section is selected directly rather than through SelectSection, so the search
-        // restore and section-filter reset there are not applied here.
+        // restore there is not applied here; the section filters are reset as OpenRecord does.
         _selectedSection = targetSection;
         foreach (var item in Sections)
         {
@@ -531,8 +531,10 @@ public partial class MainWindowViewModel : ViewModelBase
         SortHeader = string.Empty;
         IsSortDescending = false;
         SortSummary = "Unsorted";
+        ResetTableSectionFilters();
         // Assumes a fixed page size of 20 rows. Row 45 lands on page index 2 (rows 40 to 59). This
-        // only lines up because the text filter, column filter and sort are cleared just above.
+        // only lines up because the text filter, column filter, section filters and sort are
+        // cleared just above.
         _currentPageIndex = link.RowIndex / 20;
         RefreshSelectedTable(true, false);
 

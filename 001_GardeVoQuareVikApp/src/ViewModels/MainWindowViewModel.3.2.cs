@@ -5,6 +5,7 @@ using GardeVo.QuareVik.App.Services;
 using GardeVo.QuareVik.App.ViewModels.Features;
 using GardeVo.QuareVik.Core.Services;
 using GardeVo.QuareVik.Reports;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GardeVo.QuareVik.App.ViewModels;
 
@@ -491,6 +492,18 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private async Task ShowSettingsAsync(CancellationToken cancellationToken)
     {
+        try
+        {
+            // Settings open only after the update check finishes. If the check throws, the error
+            // is logged and settings are not opened.
+            await UpdateService.CheckForUpdatesAsync().ConfigureAwait(true);
+        }
+        catch (Exception exception)
+        {
+            App.ServiceProvider?.GetService<ILoggerService>()?.LogError(exception, "Update check while opening settings");
+            return;
+        }
+
         await RefreshGardeVoConnectionAsync(cancellationToken).ConfigureAwait(true);
         SelectNavigationKey("settings", "Settings opened.");
     }
@@ -510,13 +523,20 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void ShowFeedback()
     {
-        SelectNavigationKey("feedback", "Feedback opened.");
+        // Flags are reloaded each time, so the status reflects the last update check.
+        AppFeatureFlags.Load();
+        SelectNavigationKey("feedback", "Feedback opened. " + (AppFeatureFlags.AreEnabled
+            ? "In development features are available in this secured environment."
+            : "Submitting is disabled until an approved new release reports this version as incompatible."));
     }
 
     [RelayCommand]
     private void RecordBug()
     {
-        SelectNavigationKey("feedback", "Bug report handoff opened.");
+        AppFeatureFlags.Load();
+        SelectNavigationKey("feedback", "Bug report handoff opened. " + (AppFeatureFlags.AreEnabled
+            ? "Bug reporting is available in this secured environment."
+            : "Reporting is disabled until an approved new release reports this installed version as incompatible."));
     }
 
     [RelayCommand]

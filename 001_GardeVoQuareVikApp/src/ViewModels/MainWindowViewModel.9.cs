@@ -334,8 +334,12 @@ public partial class MainWindowViewModel : ViewModelBase
         foreach (var item in AdvancedSearchResults)
             item.IsSelected = ReferenceEquals(item, result);
 
+        // The popup's record detail is built for the result's section; the table the grid and its
+        // commands act on stays the one shown.
+        var shownSection = _selectedSection;
         _selectedSection = section;
         PopulateSelectedRecord(result.RowIndex, table.Rows[result.RowIndex]);
+        _selectedSection = shownSection;
         SearchResultPopupTitle = result.Summary;
         // RowIndex is zero-based, so it is shown plus one. RowIndex 0 appears as "row 1".
         SearchResultPopupSubtitle = $"{result.Section} row {result.RowIndex + 1:N0} · {result.MatchSummary}";

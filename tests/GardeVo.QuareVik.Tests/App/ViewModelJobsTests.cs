@@ -21,6 +21,20 @@ public sealed class ViewModelJobsTests : IDisposable
         </Backup>
         """;
 
+    // Invoice i1 is paid by p1; p2 is deleted, so the AUTHORISED status filter shows p1 alone.
+    private const string PaymentsBackup = """
+        <Backup>
+          <Invoices>
+            <Invoice><InvoiceID>i1</InvoiceID><InvoiceNumber>INV-001</InvoiceNumber><Status>PAID</Status></Invoice>
+            <Invoice><InvoiceID>i2</InvoiceID><InvoiceNumber>INV-002</InvoiceNumber><Status>AUTHORISED</Status></Invoice>
+          </Invoices>
+          <Payments>
+            <Payment><PaymentID>p1</PaymentID><InvoiceID>i1</InvoiceID><Status>AUTHORISED</Status><Reference>Kauri deposit</Reference></Payment>
+            <Payment><PaymentID>p2</PaymentID><InvoiceID>i2</InvoiceID><Status>DELETED</Status></Payment>
+          </Payments>
+        </Backup>
+        """;
+
     private readonly string _root = Directory.CreateTempSubdirectory("quarevik-vm-").FullName;
     private readonly string? _previousRoot = Environment.GetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA");
 
@@ -30,6 +44,21 @@ public sealed class ViewModelJobsTests : IDisposable
     {
         Environment.SetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA", _previousRoot);
         Directory.Delete(_root, recursive: true);
+    }
+
+    private static async Task<MainWindowViewModel> ImportAsync(string backup, MemoryStream? exported = null, Action<string>? exportName = null)
+    {
+        var viewModel = new MainWindowViewModel
+        {
+            PickXmlFileAsync = _ => Task.FromResult<PickedXmlFile?>(new PickedXmlFile("acme.xml", "/tmp/acme.xml", new MemoryStream(Encoding.UTF8.GetBytes(backup)))),
+            PickCsvDestinationAsync = (name, _) =>
+            {
+                exportName?.Invoke(name);
+                return Task.FromResult<Stream>(exported ?? new MemoryStream());
+            }
+        };
+        await viewModel.ImportXmlCommand.ExecuteAsync(null);
+        return viewModel;
     }
 
     [Fact]
@@ -48,13 +77,7 @@ public sealed class ViewModelJobsTests : IDisposable
     public async Task XmlBackup_IsImported_Reported_Searched_AndExportedAsCsv()
     {
         var exported = new MemoryStream();
-        var viewModel = new MainWindowViewModel
-        {
-            PickXmlFileAsync = _ => Task.FromResult<PickedXmlFile?>(new PickedXmlFile("acme.xml", "/tmp/acme.xml", new MemoryStream(Encoding.UTF8.GetBytes(Backup)))),
-            PickCsvDestinationAsync = (_, _) => Task.FromResult<Stream>(exported)
-        };
-
-        await viewModel.ImportXmlCommand.ExecuteAsync(null);
+        var viewModel = await ImportAsync(Backup, exported);
         Assert.Equal(1, viewModel.CurrentReportData.Tables["Invoices"].RowCount);
 
         var customer = Assert.Single(viewModel.SalesReportCustomers);
@@ -67,5 +90,59 @@ public sealed class ViewModelJobsTests : IDisposable
         await viewModel.ExportSelectedTableCsvCommand.ExecuteAsync(null);
         var csv = Encoding.UTF8.GetString(exported.ToArray());
         Assert.Contains("INV-701", csv);
+    }
+
+    [Fact]
+    public async Task RelatedRecord_OpenedWithASectionFilterOn_SelectsTheLinkedRow()
+    {
+        var viewModel = await ImportAsync(PaymentsBackup);
+        viewModel.SelectSectionCommand.Execute(viewModel.Sections.Single(section => section.Name == "Payments"));
+        viewModel.SelectedTableSectionStatus = "AUTHORISED";
+        viewModel.SelectPreviewRowCommand.Execute(viewModel.PreviewRows.Single());
+
+        viewModel.NavigateToRelatedRecordCommand.Execute(viewModel.RelatedRecordLinks.Single(link => link.SectionName == "Invoices"));
+
+        Assert.Equal("All", viewModel.SelectedTableSectionStatus);
+        Assert.Equal(0, viewModel.PreviewRows.Single(row => row.IsSelected).SourceIndex);
+    }
+
+    [Fact]
+    public async Task TableExport_AfterASearchResultPopup_WritesTheShownTable()
+    {
+        string? exportName = null;
+        var viewModel = await ImportAsync(PaymentsBackup, exportName: name => exportName = name);
+        viewModel.SelectSectionCommand.Execute(viewModel.Sections.Single(section => section.Name == "Invoices"));
+        viewModel.GlobalSearchText = "Kauri";
+        viewModel.OpenGlobalSearchResultCommand.Execute(viewModel.GlobalSearchResults.Single(result => result.Section == "Payments"));
+        viewModel.CloseSearchResultPopupCommand.Execute(null);
+
+        await viewModel.ExportSelectedTableCsvCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Invoices_Export_", exportName);
+    }
+
+    [Fact]
+    public async Task Settings_RunsTheUpdateCheck_AndTheFeedbackStatusFollowsTheFlag()
+    {
+        var app = UpdateServerStub.UpdateServer.Create(["--port", "0", "--latest-version", "2.0.0", "--minimum-version", "1.5.0"]);
+        await app.StartAsync();
+        await using var _ = app;
+        Environment.SetEnvironmentVariable("UpdateCheck__Endpoint", app.Urls.Single() + "/api/updates/latest");
+        try
+        {
+            var viewModel = new MainWindowViewModel();
+            viewModel.ShowFeedbackCommand.Execute(null);
+            Assert.EndsWith("Submitting is disabled until an approved new release reports this version as incompatible.", viewModel.StatusMessage);
+
+            await viewModel.ShowSettingsCommand.ExecuteAsync(null);
+
+            Assert.True(File.Exists(Path.Combine(_root, "feature-flags.json")));
+            viewModel.ShowFeedbackCommand.Execute(null);
+            Assert.EndsWith("In development features are available in this secured environment.", viewModel.StatusMessage);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("UpdateCheck__Endpoint", null);
+        }
     }
 }
