@@ -17,6 +17,14 @@ internal static class XeroXmlParser
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
+    /// <summary>Lists that the readers know by another name than record plus list.</summary>
+    private static readonly Dictionary<string, string> ListColumns = new(StringComparer.Ordinal)
+    {
+        ["ManualJournalJournalLines"] = "ManualJournalLineItems",
+        ["TrackingCategoryOptions"] = "TrackingOptions",
+        ["ContactGroupContacts"] = "Contacts"
+    };
+
     public static XmlReader CreateReader(TextReader text) => XmlReader.Create(text, Settings());
 
     /// <summary>The stream is left open; whoever opened it disposes it.</summary>
@@ -115,7 +123,8 @@ internal static class XeroXmlParser
             foreach (var field in child.Elements())
             {
                 // Lists inside a record take the record's name: Invoice/LineItems gives
-                // InvoiceLineItems, while Journal/JournalLines stays JournalLines.
+                // InvoiceLineItems, while Journal/JournalLines stays JournalLines. ListColumns
+                // renames the few that the readers know otherwise.
                 AddField(field, "", child.Name.LocalName, fields);
             }
 
@@ -149,7 +158,8 @@ internal static class XeroXmlParser
         }
         else if (IsList(element))
         {
-            fields[Column(listPrefix, name)] = element.Elements().Select(ReadItem).ToList();
+            var column = Column(listPrefix, name);
+            fields[ListColumns.GetValueOrDefault(column, column)] = element.Elements().Select(ReadItem).ToList();
         }
         else
         {

@@ -72,6 +72,25 @@ public sealed class ReportImportServiceTests
     }
 
     [Fact]
+    public void NestedLists_TakeTheNamesTheirReadersLookFor()
+    {
+        var data = _service.ParseXmlToReportData("""
+            <Backup>
+              <ManualJournals><ManualJournal><ManualJournalID>mj1</ManualJournalID>
+                <JournalLines><JournalLine><LineAmount>10</LineAmount></JournalLine></JournalLines></ManualJournal></ManualJournals>
+              <TrackingCategories><TrackingCategory><Name>Region</Name>
+                <Options><Option><Name>North</Name></Option></Options></TrackingCategory></TrackingCategories>
+              <ContactGroups><ContactGroup><Name>Wholesale</Name>
+                <Contacts><Contact><ContactID>c1</ContactID></Contact></Contacts></ContactGroup></ContactGroups>
+            </Backup>
+            """);
+
+        Assert.Equal("""[{"LineAmount":"10"}]""", data.Tables["ManualJournals"].Rows[0]["ManualJournalLineItems"]);
+        Assert.Equal("""[{"Name":"North"}]""", data.Tables["TrackingCategories"].Rows[0]["TrackingOptions"]);
+        Assert.Equal("""[{"ContactID":"c1"}]""", data.Tables["ContactGroups"].Rows[0]["Contacts"]);
+    }
+
+    [Fact]
     public void ScanXml_ReportsEmptyOversizedAndMalformedFilesWithoutThrowing()
     {
         Assert.Equal("The file is empty.", _service.ScanXml("  ").ErrorMessage);

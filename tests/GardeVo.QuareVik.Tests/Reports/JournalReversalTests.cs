@@ -1,4 +1,5 @@
 using GardeVo.QuareVik.Core;
+using GardeVo.QuareVik.Import;
 using GardeVo.QuareVik.Reports;
 
 namespace GardeVo.QuareVik.Tests.Reports;
@@ -76,6 +77,23 @@ public class JournalReversalTests
         Assert.StartsWith("Direction is ambiguous.", Trace("Ambiguous", "j6").Summary);
         Assert.Equal("A unique recorded creation or reversal time is unavailable.", Trace("Explicit", "j4").Summary);
         Assert.StartsWith("Reversing journal identified by reviewer selection.", Trace("Ambiguous", "j2", "Second journal").Summary);
+    }
+
+    [Fact]
+    public void Analyze_FindsAManualJournalPairImportedFromXmlAsExact()
+    {
+        static string Journal(string id, int sign) => $"""
+            <ManualJournal><ManualJournalID>{id}</ManualJournalID><JournalLines>
+              <JournalLine><AccountCode>400</AccountCode><LineAmount>{250 * sign}</LineAmount></JournalLine>
+              <JournalLine><AccountCode>090</AccountCode><LineAmount>{-250 * sign}</LineAmount></JournalLine>
+            </JournalLines></ManualJournal>
+            """;
+        var data = new ReportImportService(maxBytes: 1024 * 1024).ParseXmlToReportData(
+            $"<Backup><ManualJournals>{Journal("mj1", 1)}{Journal("mj3", -1)}</ManualJournals></Backup>");
+
+        var finding = Assert.Single(new JournalReversalService().Analyze(data));
+
+        Assert.Equal(("Exact", "mj1", "mj3"), (finding.Category, finding.Original.Id, finding.Other?.Id));
     }
 
     [Fact]

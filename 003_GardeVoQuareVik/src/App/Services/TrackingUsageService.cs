@@ -147,7 +147,7 @@ public sealed class TrackingUsageService
                 Value(item.Row, "XeroId", "TrackingCategoryID", "TrackingCategoryId"),
                 Value(item.Row, "Name"),
                 Value(item.Row, "Status"),
-                ParseObjects(Value(item.Row, "TrackingOptions", "Options", "TrackingCategoryOptions"))
+                ParseObjects(Value(item.Row, "TrackingOptions", "Options"))
                     .Select(option => new TrackingOptionMeta(
                         Value(option, "Name"),
                         Value(option, "XeroId", "TrackingOptionID", "TrackingOptionId", "Id"),
