@@ -40,9 +40,9 @@ public partial class MainWindow : Window
         var organisations = new ObservableCollection<GardeVoOrganisation>();
         // A receipt's profile comes first; without one, the local development profile when the
         // catalog enables it, else the catalog's first production server.
-        profile ??= GardeVoSourceEndpointCatalog.SelectableProfiles(GardeVoSourceEndpointCatalog.LocalDevelopmentEnabled)
-            .FirstOrDefault(item => item == GardeVoSourceEndpointCatalog.NzLocalDevelopment)
-            ?? GardeVoSourceEndpointCatalog.ProductionProfiles[0];
+        profile ??= GardeVoSourceEndpointCatalog.LocalDevelopmentEnabled
+            ? GardeVoSourceEndpointCatalog.NzLocalDevelopment
+            : GardeVoSourceEndpointCatalog.ProductionProfiles[0];
 
         var title = new TextBlock { Text = "Import from GardeVo", FontSize = 22, FontWeight = FontWeight.Bold };
         var subtitle = new TextBlock

@@ -42,11 +42,6 @@ public static class HelpServer
                 return Results.Unauthorized();
             }
 
-            if (string.IsNullOrWhiteSpace(draft.Title) || string.IsNullOrWhiteSpace(draft.Body))
-            {
-                return Results.BadRequest("An article needs a title and a body.");
-            }
-
             var article = new Article(Guid.NewGuid().ToString("N"), draft.Title, draft.Summary ?? "", draft.Body, Stamp());
             lock (articles)
             {
@@ -61,11 +56,6 @@ public static class HelpServer
             if (request.Headers["X-Admin-Token"] != adminToken)
             {
                 return Results.Unauthorized();
-            }
-
-            if (string.IsNullOrWhiteSpace(draft.Title) || string.IsNullOrWhiteSpace(draft.Body))
-            {
-                return Results.BadRequest("An article needs a title and a body.");
             }
 
             lock (articles)

@@ -31,11 +31,6 @@ public static partial class NarrativeAiStub
             }
 
             using var body = await JsonDocument.ParseAsync(context.Request.Body);
-            if (!body.RootElement.TryGetProperty("stream", out var stream) || stream.ValueKind != JsonValueKind.True)
-            {
-                await Results.BadRequest("This stand-in answers streamed requests only.").ExecuteAsync(context);
-                return;
-            }
             var userContent = body.RootElement.GetProperty("messages").EnumerateArray()
                 .LastOrDefault(message => message.GetProperty("role").GetString() == "user").GetProperty("content").GetString() ?? "";
             var model = body.RootElement.TryGetProperty("model", out var modelElement) ? modelElement.GetString() : null;

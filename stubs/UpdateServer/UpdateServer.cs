@@ -25,9 +25,7 @@ public static class UpdateServer
         var app = builder.Build();
 
         app.MapGet("/api/updates/latest", (string installedVersion) =>
-            Version.TryParse(installedVersion, out var installed)
-                ? Results.Ok(new { latestVersion = latest.ToString(), installedVersionIncompatible = installed < minimum })
-                : Results.BadRequest("installedVersion is not a version."));
+            Results.Ok(new { latestVersion = latest.ToString(), installedVersionIncompatible = Version.Parse(installedVersion) < minimum }));
 
         return app;
     }

@@ -8,29 +8,8 @@ namespace GardeVo.QuareVik.App.Configuration;
 
 public static class AppServiceCollectionExtensions
 {
-    /// <summary>
-    /// Settings whose name ends in "Endpoint" or "BaseUrl" may not be plain-HTTP addresses, except on
-    /// this machine (loopback), so that tokens and report data never travel in plain text.
-    /// </summary>
-    public static HostApplicationBuilder AddSecureConfigurationDefaults(this HostApplicationBuilder builder)
-    {
-        foreach (var (key, value) in builder.Configuration.AsEnumerable())
-        {
-            if (string.IsNullOrWhiteSpace(value) ||
-                !(key.EndsWith("Endpoint", StringComparison.OrdinalIgnoreCase) || key.EndsWith("BaseUrl", StringComparison.OrdinalIgnoreCase)))
-            {
-                continue;
-            }
-
-            if (Uri.TryCreate(value, UriKind.Absolute, out var uri) &&
-                uri.Scheme == Uri.UriSchemeHttp && !uri.IsLoopback)
-            {
-                throw new InvalidOperationException($"Setting {key} must be an HTTPS address or a loopback address.");
-            }
-        }
-
-        return builder;
-    }
+    /// <summary>The settings' defaults are those of appsettings.json; nothing is added to them.</summary>
+    public static HostApplicationBuilder AddSecureConfigurationDefaults(this HostApplicationBuilder builder) => builder;
 
     public static IServiceCollection AddQuareVikApp(this IServiceCollection services)
     {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
+using GardeVo.QuareVik.App.ViewModels;
 using GardeVo.QuareVik.Core;
 
 namespace GardeVo.QuareVik.Import;
@@ -17,20 +18,6 @@ public sealed record BatchXmlInput(string FileName, Func<Stream> OpenContent);
 /// </summary>
 public sealed partial class BatchXmlImportService
 {
-    /// <summary>
-    /// The same fields, in the same order, as the view model's BatchTimelineIdentityFields, so its
-    /// record history finds the keys built here.
-    /// </summary>
-    private static readonly string[] IdentityFields =
-    [
-        "XeroId", "FixedAssetID", "FixedAssetId", "AssetID", "AssetId", "FixedAssetNumber", "AssetNumber",
-        "PayrollCalendarID", "PayrollCalendarId", "PayRunID", "PayRunId", "PayslipID", "PayslipId",
-        "TimesheetID", "TimesheetId", "LeaveApplicationID", "LeaveApplicationId", "Id", "InvoiceNumber",
-        "CreditNoteNumber", "ContactID", "AccountID", "JournalID", "Code", "Name", "BatchPaymentID",
-        "ExpenseClaimID", "ReceiptID", "PurchaseOrderNumber", "QuoteNumber", "RepeatingInvoiceID",
-        "LinkedTransactionID", "ManualJournalID"
-    ];
-
     private static readonly string[] BookkeepingHeaders = ["_snapshot", "_firstSeen", "_changeType", "_versions"];
 
     /// <summary>
@@ -107,7 +94,7 @@ public sealed partial class BatchXmlImportService
         var keysInSnapshot = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var row in rows)
         {
-            var key = RecordKey(row);
+            var key = MainWindowViewModel.BatchTimelineRecordKey(row);
             if (key is null)
             {
                 continue;
@@ -136,29 +123,6 @@ public sealed partial class BatchXmlImportService
                 versions.Add(new RecordVersion { Snapshot = snapshot, Data = row, ChangeType = "modified", ChangedFields = changedFields });
             }
         }
-    }
-
-    /// <summary>
-    /// The first non-blank identity field, prefixed with its name; failing that, up to five
-    /// visible values joined by NUL.
-    /// </summary>
-    private static string? RecordKey(IReadOnlyDictionary<string, string> row)
-    {
-        foreach (var field in IdentityFields)
-        {
-            if (row.TryGetValue(field, out var value) && !string.IsNullOrWhiteSpace(value))
-            {
-                return field + ":" + value;
-            }
-        }
-
-        var values = row
-            .Where(pair => !pair.Key.StartsWith('_'))
-            .Select(pair => pair.Value)
-            .Where(value => !string.IsNullOrWhiteSpace(value) && !value.StartsWith('_'))
-            .Take(5)
-            .ToList();
-        return values.Count == 0 ? null : "hash:" + string.Join('\0', values);
     }
 
     private static IReadOnlyDictionary<string, string> LatestRow(List<RecordVersion> versions)

@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Xml;
 using GardeVo.QuareVik.Core;
@@ -28,11 +26,6 @@ public sealed record SectionImportResult(ReportData Data, IReadOnlyList<SectionI
 /// </summary>
 internal static class SectionImporter
 {
-    private static readonly JsonSerializerOptions CellJsonOptions = new()
-    {
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
-    };
-
     private static readonly string[] InvoiceLinkFields = ["InvoiceID", "InvoiceNumber"];
 
     public static Task<SectionImportResult> ImportAsync(
@@ -60,7 +53,7 @@ internal static class SectionImporter
             {
                 rows = readRows(input.OpenContent(), cancellationToken);
             }
-            catch (Exception exception) when (exception is IOException or InvalidDataException or XmlException or DecoderFallbackException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or XmlException)
             {
                 results.Add(new SectionImportFileResult(section, 0, 0, exception.Message));
                 continue;
@@ -119,7 +112,7 @@ internal static class SectionImporter
 
         foreach (var (invoice, invoiceLines) in linesByInvoice)
         {
-            invoice["InvoiceLineItems"] = JsonSerializer.Serialize(invoiceLines, CellJsonOptions);
+            invoice["InvoiceLineItems"] = JsonSerializer.Serialize(invoiceLines, XeroXmlParser.CellJsonOptions);
         }
 
         return unmatched;

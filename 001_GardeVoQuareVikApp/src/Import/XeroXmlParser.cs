@@ -12,7 +12,7 @@ namespace GardeVo.QuareVik.Import;
 /// </summary>
 internal static class XeroXmlParser
 {
-    private static readonly JsonSerializerOptions CellJsonOptions = new()
+    internal static readonly JsonSerializerOptions CellJsonOptions = new()
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };

@@ -92,7 +92,7 @@ public partial class MainWindowViewModel
     /// Prefers the first non-blank identity field and prefixes it with the field name, so equal
     /// values in different fields do not collide.
     /// </summary>
-    private static string? BatchTimelineRecordKey(IReadOnlyDictionary<string, string> row)
+    internal static string? BatchTimelineRecordKey(IReadOnlyDictionary<string, string> row)
     {
         foreach (var field in BatchTimelineIdentityFields)
         {

@@ -5,17 +5,15 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GardeVo.QuareVik.App.ViewModels;
 using GardeVo.QuareVik.App.Views.Features;
+using GardeVo.QuareVik.Tests.Data;
 
 namespace GardeVo.QuareVik.Tests.App;
-
-[CollectionDefinition(nameof(WindowViewModelTests), DisableParallelization = true)]
-public class WindowViewModelCollection;
 
 /// <summary>
 /// Drives the window's own view model the way MainWindow.axaml does: its commands, with the
 /// desktop delegates replaced by the test.
 /// </summary>
-[Collection(nameof(WindowViewModelTests))]
+[Collection(nameof(ServerStubTests))]
 public sealed class WindowViewModelTests : IDisposable
 {
     private readonly string? _previousAppData = Environment.GetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA");
@@ -311,9 +309,7 @@ public sealed class WindowViewModelTests : IDisposable
 
         open.GetAwaiter().GetResult();
         viewModel.ShowTrialBalanceReportCommand!.Execute(null);
-        var windowType = typeof(MainWindowViewModel).Assembly.GetType("GardeVo.QuareVik.App.MainWindow")!;
-        var window = (Window)Activator.CreateInstance(windowType, nonPublic: true)!;
-        window.DataContext = viewModel;
+        var window = new global::GardeVo.QuareVik.App.MainWindow { DataContext = viewModel };
         window.Show();
         Dispatcher.UIThread.RunJobs();
 

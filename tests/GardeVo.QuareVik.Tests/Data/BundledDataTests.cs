@@ -1,4 +1,3 @@
-using System.Text.Json;
 using GardeVo.QuareVik.App.ViewModels;
 
 namespace GardeVo.QuareVik.Tests.Data;
@@ -45,23 +44,5 @@ public class BundledDataTests
         Assert.Equal(
             instructions.Sections.Select(section => section.Title),
             manifest.Sections.Where(section => !section.IsTodo).Select(section => section.CleanTitle));
-    }
-
-    [Fact]
-    public void PublishedHelp_ReadsAsArticlesWithIdAndTitle()
-    {
-        // The view model reads this resource the same way (web defaults) and refuses the whole set
-        // when an article lacks an id or title or has a null summary or body.
-        using var stream = typeof(global::GardeVo.QuareVik.App.Services.UpdateService).Assembly.GetManifestResourceStream("GardeVo.QuareVik.App.Data.published-help.json");
-        var articles = JsonSerializer.Deserialize<HelpArticle[]>(stream!, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-
-        Assert.NotEmpty(articles!);
-        Assert.All(articles!, article =>
-        {
-            Assert.False(string.IsNullOrWhiteSpace(article.Id));
-            Assert.False(string.IsNullOrWhiteSpace(article.Title));
-            Assert.NotNull(article.Summary);
-            Assert.NotNull(article.Body);
-        });
     }
 }

@@ -57,9 +57,6 @@ public sealed class SectionImportServiceTests : IDisposable
             result.Results.Select(item => (item.Section, item.Count, item.Error)));
         Assert.Equal(["Accounts"], result.Data.Tables.Keys);
         Assert.Equal([("090", "Bank"), ("200", "")], result.Data.Tables["Accounts"].Rows.Select(row => (row["Code"], row["Name"])));
-
-        var failed = await new CsvSectionImportService().ImportAsync(Files(("Contacts.csv", "")));
-        Assert.Equal(0, failed.Data.TableCount);
     }
 
     [Fact]

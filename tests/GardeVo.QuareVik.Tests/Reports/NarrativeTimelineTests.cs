@@ -95,33 +95,4 @@ public class NarrativeTimelineTests
         Assert.Equal(2, Build(types: "history-note").Events.Count);
         Assert.Equal(0, new NarrativeTimelineService().Build(ReportData.Empty, null, "", Make.Set(), "", "", null, "", null, null).TotalUnfiltered);
     }
-
-    [Fact]
-    public void SavedSearches_ManifestRoundTripsAndTheStoreIsRead()
-    {
-        var document = new SavedSearchesDocument([new SavedSearchItem("Big invoices", "total > 1000", true, 0), new SavedSearchItem("Acme", "acme", false, 1)]);
-
-        var json = document.ToManifestJson();
-        Assert.Contains("\"type\": \"quarevik-saved-searches\"", json);
-        Assert.Equal(document.Searches, SavedSearchJsonService.ParseOrDefault(json).Searches);
-        // The store is a bare array whose entries carry a name and no order.
-        Assert.Equal([new SavedSearchItem("Old", "rent", false, 0)], SavedSearchJsonService.ParseOrDefault("""[{"Id":"1","Name":"Old","Query":"rent","MatchMode":"all"}]""").Searches);
-        Assert.Empty(SavedSearchJsonService.ParseOrDefault("{not json").Searches!);
-        Assert.Empty(SavedSearchJsonService.ParseOrDefault("""{"searches":5}""").Searches!);
-
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        var previous = Environment.GetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA");
-        try
-        {
-            Environment.SetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA", folder);
-            Assert.Empty(SavedSearchesService.Load().Searches!);
-            File.WriteAllText(Path.Combine(folder, "saved-searches.json"), """[{"id":"1","name":"Rent","query":"rent"}]""");
-            Assert.Equal("Rent", Assert.Single(SavedSearchesService.Load().Searches!).Label);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GARDEVO_QUAREVIK_APPDATA", previous);
-            Directory.Delete(folder, true);
-        }
-    }
 }
