@@ -18,14 +18,5 @@ public sealed partial class AdvancedSearchConditionViewModel : ViewModelBase
     [ObservableProperty]
     private string value = "";
 
-    /// <summary>
-    /// The shown "Any field" (or a blank field) becomes the search service's any-field key; other
-    /// field names pass through unchanged.
-    /// </summary>
-    public AdvancedSearchCondition ToCondition() => new(
-        string.IsNullOrWhiteSpace(Field) || string.Equals(Field, "Any field", StringComparison.Ordinal)
-            ? AdvancedSearchService.AnyField
-            : Field,
-        OperatorName,
-        Value ?? "");
+    public AdvancedSearchCondition ToCondition() => new(MainWindowViewModel.AdvancedFieldServiceName(Field), OperatorName, Value ?? "");
 }

@@ -754,7 +754,7 @@ public partial class MainWindowViewModel
             : field;
     }
 
-    private static string AdvancedFieldServiceName(string field)
+    internal static string AdvancedFieldServiceName(string field)
     {
         return string.IsNullOrWhiteSpace(field)
             || string.Equals(field, "Any field", StringComparison.Ordinal)

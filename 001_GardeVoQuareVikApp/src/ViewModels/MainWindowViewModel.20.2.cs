@@ -96,7 +96,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         foreach (var header in PreferredOrganisationHeaders(organisationTable.Headers))
         {
-            var value = FormatOrganisationValue(organisationRow, header, organisationPii);
+            var value = FormatCell(organisationRow, header, organisationPii);
             if (string.IsNullOrWhiteSpace(value))
             {
                 continue;

@@ -101,13 +101,13 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             var start = _snapshotObservations[from].Date;
             var end = _snapshotObservations[to].Date;
-            if (!TryDate(entry.EventDate, out var value)) return true;
+            if (!TryParseLocalDateOffset(entry.EventDate, out var value)) return true;
             // A 10-character date-only start counts from the start of that day inclusive. A
             // timestamp start must be strictly passed. An unparseable bound does not restrict.
-            var after = !TryDate(start, out var startDate) || (start.Length == 10
+            var after = !TryParseLocalDateOffset(start, out var startDate) || (start.Length == 10
                 ? value >= startDate : value > startDate);
             // A date-only end is stretched to the last tick of that day.
-            var before = !TryDate(end, out var endDate) || value <= (end.Length == 10
+            var before = !TryParseLocalDateOffset(end, out var endDate) || value <= (end.Length == 10
                 ? endDate.AddDays(1).AddTicks(-1) : endDate);
             return after && before;
         }

@@ -91,25 +91,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private sealed record EmailTemplateSettingsItem(string Subject, string Body);
     private sealed record MenuPreferencesItem(bool Pinned);
 
-    private static void ProcessChangeReviewSelection(ReviewState state, ref SetPatternAndReview args, ref SelectedReviewTarget target)
-    {
-        // A suppression request toggles the finding's pattern from its current Suppressed flag and
-        // returns without touching the stored review.
-        if (args.suppression)
-        {
-            if (target.selected.Suppressed)
-                state.Patterns.Remove(target.selected.Finding.Pattern);
-            else
-                state.Patterns.Add(target.selected.Finding.Pattern);
-
-            return;
-        }
-
-        // The indexer adds or overwrites, so a later review for the same key replaces the earlier
-        // one.
-        state.Reviews[target.selected.Finding.Key] = target.review;
-    }
-
     /// <summary>
     /// Text without an offset is read as UTC, not local time; null or unparsable text returns false
     /// and leaves date at its default.

@@ -87,4 +87,23 @@ public partial class MainWindowViewModel
 
     public string CsvExportSummary =>
         $"{CsvExportProfile.ModelVersion}. {CsvExportProfile.PiiMaskingPolicyVersion}. Leadership, Finance, Admin, and PM roles can export masked or full-detail CSV files depending on PII visibility. PM stays on the project landing page and only enters protected workflows, diagnostics, logs, and exports after Admin grants Protected PM Security Access.";
+
+    private static void ProcessChangeReviewSelection(ReviewState state, ref SetPatternAndReview args, ref SelectedReviewTarget target)
+    {
+        // A suppression request toggles the finding's pattern from its current Suppressed flag and
+        // returns without touching the stored review.
+        if (args.suppression)
+        {
+            if (target.selected.Suppressed)
+                state.Patterns.Remove(target.selected.Finding.Pattern);
+            else
+                state.Patterns.Add(target.selected.Finding.Pattern);
+
+            return;
+        }
+
+        // The indexer adds or overwrites, so a later review for the same key replaces the earlier
+        // one.
+        state.Reviews[target.selected.Finding.Key] = target.review;
+    }
 }

@@ -60,15 +60,6 @@ public partial class MainWindowViewModel
     private static IEnumerable<string> PreferredOrganisationHeaders(IReadOnlyList<string> headers) =>
         OrganisationHeaderOrder.Where(headers.Contains).Concat(headers.Where(header => !OrganisationHeaderOrder.Contains(header)));
 
-    private string FormatOrganisationValue(IReadOnlyDictionary<string, string> row, string header, IReadOnlySet<string> piiHeaders) =>
-        FormatCell(row, header, piiHeaders);
-
-    /// <summary>
-    /// Reads a date or ISO timestamp; an offset is applied, so timestamps compare as instants.
-    /// </summary>
-    private static bool TryDate(string value, out DateTime date) =>
-        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out date);
-
     private static IEnumerable<HelpInstructionSectionViewModel> BuildTechnicalNoteSections() =>
     [
         new("Encrypted workspaces",
