@@ -287,8 +287,8 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private async Task CopyAttachmentEvidenceSummaryAsync()
     {
-        // Copying the summary has no permission check, unlike copying paths, which requires the
-        // attachment download permission.
+        // Copying the summary has no permission check, but linked local paths are only included
+        // with the attachment download permission, which copying paths requires.
         if (CopyTextAsync is null)
         {
             StatusMessage = "Attachment evidence copy is unavailable until the desktop clipboard is attached.";
@@ -302,6 +302,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
+        var includePaths = _protectedPackagePermissions.AllowAttachmentDownloads;
         var builder = new StringBuilder();
         builder.AppendLine("Section\tRecord Ref\tDate\tStatus\tAttachment Count\tLinked Attachments\tAttachment Files\tLinked Local Paths");
         foreach (var row in rows)
@@ -314,7 +315,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 row.AttachmentCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 row.LinkedAttachmentCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 TsvCell(row.AttachmentFiles),
-                TsvCell(string.Join("; ", row.LinkedAttachmentPaths))));
+                TsvCell(includePaths ? string.Join("; ", row.LinkedAttachmentPaths) : "")));
         }
 
         // TrimEnd drops the final line break from AppendLine so the pasted block does not end with
