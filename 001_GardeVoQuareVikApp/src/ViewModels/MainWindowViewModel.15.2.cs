@@ -530,10 +530,10 @@ public partial class MainWindowViewModel : ViewModelBase {
             return value;
         }
 
-        // LastIndexOf splits at the final ": ", so a colon inside the prefix stays in the prefix.
-        // A ": " inside the note itself moves the split into the note, and the earlier part of the
-        // note then counts as prefix.
-        var colonIndex = value.LastIndexOf(": ", StringComparison.Ordinal);
+        // IndexOf splits at the first ": ", so a ": " inside the note itself stays in the note.
+        // A ": " inside the prefix moves the split into the prefix, and the later part of the
+        // prefix then counts as note.
+        var colonIndex = value.IndexOf(": ", StringComparison.Ordinal);
         if (colonIndex < 0) {
             return value;
         }
