@@ -298,8 +298,8 @@ public partial class MainWindowViewModel : ViewModelBase
 			return result;
 		}
 
-		// Splits at the last ": ", so everything after it is treated as the note body.
-		var colon = result.LastIndexOf(": ", StringComparison.Ordinal);
+		// Splits at the first ": ", so everything after it is treated as the note body.
+		var colon = result.IndexOf(": ", StringComparison.Ordinal);
 		if (colon < 0)
 		{
 			return result;
