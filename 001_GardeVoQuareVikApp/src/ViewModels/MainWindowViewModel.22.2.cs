@@ -343,13 +343,19 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private string DesignedRecordSubtitle(string sectionName, IReadOnlyDictionary<string, string> row)
     {
-        // An empty PII set is passed on purpose, so ContactName is not masked when the subtitle is
-        // built.
+        // The section's PII set is applied, so the party name is masked while PII is hidden.
+        var piiColumns = CurrentReportData.Tables.TryGetValue(sectionName, out var table)
+            ? table.PiiColumns.ToHashSet(StringComparer.Ordinal)
+            : new HashSet<string>(StringComparer.Ordinal);
         var party = FirstNonEmpty(
-            FormatDesignedField(sectionName, row, "ContactName", new HashSet<string>(StringComparer.Ordinal)),
+            FormatDesignedField(sectionName, row, "ContactName", piiColumns),
             ResolveContactName(row),
             Value(row, "UserName"),
             ResolveUserName(row));
+        if (piiColumns.Contains("ContactName") || piiColumns.Contains("UserName"))
+        {
+            party = PdfContactName(party);
+        }
         var reference = FirstNonEmpty(Value(row, "Reference"), Value(row, "PaymentRef"), Value(row, "Narration"), Value(row, "Summary"), Value(row, "Description"));
         var date = FirstNonEmpty(Value(row, "Date"), Value(row, "JournalDate"), Value(row, "CreatedDateUTC"), Value(row, "CreatedDateUtc"), Value(row, "UpdatedDateUtc"));
 
