@@ -411,7 +411,7 @@ public partial class MainWindowViewModel
                 string.Equals(narrativeEvent.Activity, node.Group, StringComparison.Ordinal)
                 || narrativeEvent.SecuritySummary.Contains(node.Group, StringComparison.Ordinal)
                 || narrativeEvent.Evidence.Contains(node.Group, StringComparison.Ordinal)
-                || narrativeEvent.EventId.Contains(eventId, StringComparison.Ordinal))
+                || (eventId.Length > 0 && narrativeEvent.EventId.Contains(eventId, StringComparison.Ordinal)))
             .Select((narrativeEvent, index) => new { narrativeEvent, index })
             .OrderBy(item => item.narrativeEvent.Timestamp)
             .ThenBy(item => item.index)
