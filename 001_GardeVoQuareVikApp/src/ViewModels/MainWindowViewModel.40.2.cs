@@ -79,7 +79,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Conditions and SelectedSections are read-only lists, but record equality compares them by
     /// reference, so two saved searches with equal contents still differ.
     /// </summary>
-    private sealed record SavedSearchItem(
+    private sealed partial record SavedSearchItem(
         string Id,
         string Name,
         string Query,
