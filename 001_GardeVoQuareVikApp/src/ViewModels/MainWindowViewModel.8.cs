@@ -430,9 +430,9 @@ public partial class MainWindowViewModel
         await using var store = await EncryptedWorkspaceStore.OpenAsync(
             _currentWorkspaceDatabasePath,
             _currentWorkspacePassphrase,
-            cancellationToken).ConfigureAwait(false);
-        var receiptJson = await store.GetSettingAsync("gardevo.lastImportReceipt", cancellationToken).ConfigureAwait(false);
-        var status = await store.GetSettingAsync("gardevo.connectionStatus", cancellationToken).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(true);
+        var receiptJson = await store.GetSettingAsync("gardevo.lastImportReceipt", cancellationToken).ConfigureAwait(true);
+        var status = await store.GetSettingAsync("gardevo.connectionStatus", cancellationToken).ConfigureAwait(true);
         // A blank setting means no receipt; malformed JSON makes Deserialize throw a
         // JsonException.
         var receipt = string.IsNullOrWhiteSpace(receiptJson) ? null : JsonSerializer.Deserialize<GardeVoImportReceipt>(receiptJson);
