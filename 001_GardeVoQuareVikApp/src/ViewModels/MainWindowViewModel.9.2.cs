@@ -86,7 +86,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             Headers = ["Section", "Record Ref", "Date", "Amount", "Contact", "Status", "Attachment Count", "Linked Attachments", "Attachment Files"],
             Rows = Array.Empty<IReadOnlyDictionary<string, string>>(),
-            PiiColumns = Array.Empty<string>()
+            PiiColumns = new[] { "Contact" }
         };
 
         // Keys must equal the header strings above exactly, since each row is read by header name.
@@ -104,8 +104,8 @@ public partial class MainWindowViewModel : ViewModelBase
             ["Attachment Files"] = string.Join("; ", row.Attachments.Select(attachment => attachment.FileName))
         }).ToList();
 
-        // Masking is turned off here because the table declares no PII columns.
-        await _csvExportService.ExportAsync(table, rows, destination, true, cancellationToken);
+        // Masking follows the user's PII visibility setting; the Contact column is declared as PII.
+        await _csvExportService.ExportAsync(table, rows, destination, IsPiiVisible, cancellationToken);
         StatusMessage = $"Exported {rows.Count:N0} attachment report rows to CSV.";
     }
 
