@@ -36,6 +36,7 @@ public class ApplicationSettingsViewModel : PropertyChangedViewModelBase
     /// </summary>
     private void OnOptionsChanged()
     {
+        OptionsChanged = true;
         SetErrorMessage(nameof(MachineToCableRatio), String.Empty);
 
         // The valid range is 1 to 200 inclusive. The default of 0 is out of range, but it is
