@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using GardeVo.QuareVik.App.ViewModels;
@@ -13,6 +14,7 @@ public partial class MainWindow : Window
 {
 	public MainWindow()
 	{
+		AvaloniaXamlLoader.Load(this);
 	}
 
 	/// <summary>
