@@ -70,9 +70,11 @@ public partial class MainWindow : Window
             return;
 
         // A positive delta zooms in. Zero or a negative delta zooms out.
-        e.Handled = e.Delta.Y > 0
-            ? await TableZoom.ZoomInActiveGridAsync()
-            : await TableZoom.ZoomOutActiveGridAsync();
+        e.Handled = true;
+        if (e.Delta.Y > 0)
+            await TableZoom.ZoomInActiveGridAsync();
+        else
+            await TableZoom.ZoomOutActiveGridAsync();
     }
 
     private async void OnClosing(object? sender, CancelEventArgs e)
