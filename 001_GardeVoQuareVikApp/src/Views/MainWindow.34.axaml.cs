@@ -298,8 +298,10 @@ public partial class MainWindow : Window
 
   private static string GetDataDirectory()
   {
-    var uri = new Uri(typeof(MainWindow).Assembly.Location);
-    var dir = Path.GetDirectoryName(uri.LocalPath) ?? AppDomain.CurrentDomain.BaseDirectory;
+    var location = typeof(MainWindow).Assembly.Location;
+    var dir = string.IsNullOrEmpty(location)
+      ? AppDomain.CurrentDomain.BaseDirectory
+      : Path.GetDirectoryName(new Uri(location).LocalPath) ?? AppDomain.CurrentDomain.BaseDirectory;
 
     // Walks up from the assembly folder, for example bin/Debug/net9.0, until some ancestor
     // contains the GardeVo.QuareVik.Web.Sample folder.
