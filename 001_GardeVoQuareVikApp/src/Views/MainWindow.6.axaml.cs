@@ -20,7 +20,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Builds one side-menu entry. Its DataContext is a section item. Every "DataContext.*" binding
-    /// below resolves against the element named "Root" instead.
+    /// below resolves against the enclosing main window instead.
     /// </summary>
     private static Control BuildNavigationItem()
     {
@@ -32,8 +32,8 @@ public partial class MainWindow : Window
         navButton.Classes.Add("nav");
         navButton.BindClass("selected", new Binding("IsSelected"), null);
         // The entry's DataContext is its section item, so window-level commands are reached
-        // through the element named "Root".
-        navButton.Bind(Button.CommandProperty, new Binding("DataContext.SelectSectionCommand") { ElementName = "Root" });
+        // through the enclosing main window.
+        navButton.Bind(Button.CommandProperty, new Binding("DataContext.SelectSectionCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) } });
         // An empty binding passes the section item itself as the command parameter.
         navButton.Bind(Button.CommandParameterProperty, new Binding());
         navButton.Margin = new Thickness(0, 0, 0, 3);
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         searchButton.Classes.Add("section");
         // There is no command parameter here, so the search command does not receive the section
         // item.
-        searchButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenSearchCommand") { ElementName = "Root" });
+        searchButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenSearchCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) } });
         searchButton.Padding = new Thickness(8, 7, 8, 7);
         searchButton.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         var actionButton = new Button();
         sectionPanel.Children.Add(actionButton);
         actionButton.Classes.Add("section");
-        actionButton.Bind(Button.CommandProperty, new Binding("DataContext.SectionActionCommand") { ElementName = "Root" });
+        actionButton.Bind(Button.CommandProperty, new Binding("DataContext.SectionActionCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) } });
         // These are fixed ARGB brushes rather than theme resources, so they do not follow resource
         // changes.
         actionButton.Background = new ImmutableSolidColorBrush(0xFFFFF1F2);
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         var actionText = new TextBlock();
         // The label comes from the window's view model, so every expanded entry shows the same
         // text.
-        actionText.Bind(TextBlock.TextProperty, new Binding("DataContext.SectionActionText") { ElementName = "Root" });
+        actionText.Bind(TextBlock.TextProperty, new Binding("DataContext.SectionActionText") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) } });
         actionText.FontSize = 10;
         actionText.Foreground = new ImmutableSolidColorBrush(0xFFDC2626);
         actionText.HorizontalAlignment = HorizontalAlignment.Center;
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         root.Children.Add(summaries);
         // The list comes from the window's view model, so each expanded entry shows the same
         // summaries.
-        summaries.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.SectionSummaries") { ElementName = "Root" });
+        summaries.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.SectionSummaries") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) } });
         summaries.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
         summaries.Margin = new Thickness(8, 0, 0, 6);
         // The template ignores both of its parameters and builds a new control for each summary
