@@ -75,13 +75,16 @@ public static class PiiFieldPolicy
             // Generic personal-name fields are PII only in personal-name
             // sections.
             || (PersonalNameSections.Contains(sectionName)
-                && fieldName is "Name" or "DisplayName" or "AccountName" or "User")
+                && IsAnyOf(fieldName, "Name", "DisplayName", "AccountName", "User"))
             // Bank account identifiers are PII in payment sheets.
             || (BankDetailSections.Contains(sectionName)
-                && fieldName is "AccountNumber" or "AccountName" or "BankAccountName")
+                && IsAnyOf(fieldName, "AccountNumber", "AccountName", "BankAccountName"))
             || (string.Equals(sectionName, "HistoryAndNotes",
                 StringComparison.OrdinalIgnoreCase)
-                && fieldName is "User" or "ParentName");
+                && IsAnyOf(fieldName, "User", "ParentName"));
+
+    private static bool IsAnyOf(string value, params string[] names)
+        => names.Any(name => string.Equals(value, name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// A section's PII columns: the headers that are declared, plus any
