@@ -207,10 +207,10 @@ public sealed class ProfitAndLossService
         public string Code{get;}=Code;public string Name{get;}=Name;public string Type{get;}=Type;public string AccountClass{get;}=AccountClass;public ProfitAndLossCategory Category{get;}=Category;
         public decimal Net{get;set;}public int LineCount{get;set;}public List<IReadOnlyDictionary<string,string>>ContributingLines{get;}=[];
         /// <summary>
-        /// Amount is Math.Abs(Net), so sign is dropped. A revenue account netting to -500 and one
-        /// netting to +500 both report 500, and every revenue, expense and net total is built on
-        /// these absolute values.
+        /// Amount is Net signed to the account's normal balance: revenue is credit-normal so it
+        /// reports -Net, and expense reports Net. A balance opposite to the normal side reports as
+        /// negative and reduces its revenue or expense total.
         /// </summary>
-        public ProfitAndLossAccount ToReportAccount()=>new(Code,Name,Type,AccountClass,Category,Math.Abs(Net),LineCount,ContributingLines);
+        public ProfitAndLossAccount ToReportAccount()=>new(Code,Name,Type,AccountClass,Category,Category==ProfitAndLossCategory.Revenue?-Net:Net,LineCount,ContributingLines);
     }
 }
