@@ -76,9 +76,9 @@ public sealed class AgeingReportService
                 contactName = "Unknown";
             }
 
-            // Rows are grouped by contact id alone. Every invoice with an empty id falls into one
-            // group, and that group keeps the name of the first invoice seen.
-            var key = contactId;
+            // Rows are grouped by contact id. Invoices with an empty id are grouped by contact
+            // name instead, under a key that cannot match any id.
+            var key = string.IsNullOrWhiteSpace(contactId) ? "\0" + contactName : contactId;
             if (!rows.TryGetValue(key, out var contact))
             {
                 contact = new MutableAgeingContact(contactId, contactName);
