@@ -1037,6 +1037,11 @@ public sealed class TransactionTrailService
             var ids = new List<string>();
             foreach (var item in document.RootElement.EnumerateArray())
             {
+                if (item.ValueKind != JsonValueKind.Object)
+                {
+                    continue;
+                }
+
                 var invoiceId = ReadElement(item, "InvoiceId");
                 if (string.IsNullOrWhiteSpace(invoiceId))
                 {
