@@ -226,7 +226,7 @@ public partial class MainWindowViewModel
         {
             Headers = ["Section", "Record Ref", "Date", "Amount", "Contact", "Status", "Attachment Count", "Linked Attachments", "Attachment Files"],
             Rows = Array.Empty<IReadOnlyDictionary<string, string>>(),
-            PiiColumns = Array.Empty<string>()
+            PiiColumns = ["Contact"]
         };
 
         // Each key must match a header exactly for the value to land in that column.
@@ -243,8 +243,8 @@ public partial class MainWindowViewModel
             ["Attachment Files"] = string.Join("; ", row.Attachments.Select(attachment => attachment.FileName))
         }).ToList();
 
-        // PII columns are included because this table declares none.
-        await _csvExportService.ExportAsync(table, rows, destination, showPii: true, cancellationToken).ConfigureAwait(true);
+        // The Contact column is declared as PII, so it is masked unless PII is visible.
+        await _csvExportService.ExportAsync(table, rows, destination, IsPiiVisible, cancellationToken).ConfigureAwait(true);
         StatusMessage = $"Exported {rows.Count:N0} attachment report rows to CSV.";
     }
 

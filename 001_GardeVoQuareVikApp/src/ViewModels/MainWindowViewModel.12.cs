@@ -480,6 +480,9 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
+        // Linked local paths are only included with the attachment download permission, which
+        // copying paths requires.
+        var includePaths = _protectedPackagePermissions.AllowAttachmentDownloads;
         var builder = new StringBuilder();
         // The output is tab-separated so it pastes into spreadsheet columns. Counts use the
         // invariant culture.
@@ -494,7 +497,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 row.AttachmentCount.ToString(CultureInfo.InvariantCulture),
                 row.LinkedAttachmentCount.ToString(CultureInfo.InvariantCulture),
                 TsvCell(row.AttachmentFiles),
-                TsvCell(string.Join("; ", row.LinkedAttachmentPaths))));
+                TsvCell(includePaths ? string.Join("; ", row.LinkedAttachmentPaths) : "")));
         }
 
         // TrimEnd drops the final newline so that pasting does not add an empty row.
