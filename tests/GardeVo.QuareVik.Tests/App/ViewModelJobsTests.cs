@@ -93,6 +93,42 @@ public sealed class ViewModelJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task ContactNames_StayMaskedInTheRecordDetailAndTheAttachmentReportCsv()
+    {
+        var exported = new MemoryStream();
+        var viewModel = await ImportAsync("""
+            <Backup>
+              <CreditNotes><CreditNote><CreditNoteID>n1</CreditNoteID><CreditNoteNumber>CN-1</CreditNoteNumber><Type>ACCRECCREDIT</Type><Status>AUTHORISED</Status>
+                <Contact><ContactID>c1</ContactID><Name>Kowhai Cafe</Name></Contact><Total>20.00</Total><HasAttachments>false</HasAttachments></CreditNote></CreditNotes>
+            </Backup>
+            """, exported);
+        Assert.False(viewModel.IsPiiVisible);
+
+        viewModel.SelectSectionCommand.Execute(viewModel.Sections.Single(section => section.Name == "CreditNotes"));
+        viewModel.SelectPreviewRowCommand.Execute(viewModel.PreviewRows.Single());
+        Assert.Equal("******", viewModel.SelectedDesignedRecordDetail!.Subtitle);
+
+        await viewModel.ExportAttachmentReportCsvCommand.ExecuteAsync(null);
+        Assert.DoesNotContain("Kowhai", Encoding.UTF8.GetString(exported.ToArray()));
+    }
+
+    [Fact]
+    public async Task StoryPrompt_WithHistoryNotesLeftOut_KeepsNoPartOfANoteThatHoldsAColon()
+    {
+        var viewModel = await ImportAsync("""
+            <Backup>
+              <Invoices><Invoice><InvoiceID>i1</InvoiceID><InvoiceNumber>INV-1</InvoiceNumber><Date>2025-03-01</Date></Invoice></Invoices>
+              <HistoryAndNotes><HistoryAndNote><ParentSection>Invoices</ParentSection><ParentId>i1</ParentId><User>Ann</User>
+                <Details>Called Kea: agreed to pay</Details><DateUTC>2025-03-02</DateUTC></HistoryAndNote></HistoryAndNotes>
+            </Backup>
+            """);
+        Assert.False(viewModel.IncludeNarrativeHistoryNotesInStory);
+
+        Assert.Contains("History note on Invoice INV-1 by a user: (history note present)", viewModel.NarrativeStoryPromptPreview);
+        Assert.DoesNotContain("Kea", viewModel.NarrativeStoryPromptPreview);
+    }
+
+    [Fact]
     public async Task RelatedRecord_OpenedWithASectionFilterOn_SelectsTheLinkedRow()
     {
         var viewModel = await ImportAsync(PaymentsBackup);

@@ -107,6 +107,11 @@ public class LedgerReportTests
         Assert.Equal([("400", 120m)], result.ExpenseAccounts.Select(a => (a.Code, a.Amount)));
         Assert.Equal(new ProfitAndLossTotals(2, 1, 626m, 120m, 506m), result.Totals);
         Assert.Equal(["ACCPAY", "ACCREC"], result.SourceTypes);
+
+        // A refund larger than the sales, and a rebate on rent, reduce their totals.
+        var contra = Make.Report(("Accounts", Accounts), ("Journals", Make.Table("JournalNumber|JournalDate|SourceType|JournalLines",
+            """1|2024-03-01|ACCRECCREDIT|[{"AccountCode":"200","NetAmount":80},{"AccountCode":"400","NetAmount":-30},{"AccountCode":"090","NetAmount":-50}]""")));
+        Assert.Equal(new ProfitAndLossTotals(1, 1, -80m, -30m, -50m), new ProfitAndLossService().Build(contra).Totals);
     }
 
     [Fact]

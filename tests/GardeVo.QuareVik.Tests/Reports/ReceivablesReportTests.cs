@@ -31,6 +31,13 @@ public class ReceivablesReportTests
         Assert.Equal(new AgeingReportTotals(2, 100m, 1000m, 60m, 90m, 91m, 1341m), receivables.Totals);
         var payables = service.BuildPayables(data, asOf);
         Assert.Equal(("Bolt Co", 40m), (payables.Contacts.Single().ContactName, payables.Totals.Current));
+
+        // Invoices without a contact id stay apart when their names differ.
+        var unlinked = Make.Report(("Invoices", Make.Table("Type|Status|ContactID|ContactName|DueDate|AmountDue",
+            "ACCREC|AUTHORISED||Kea Ltd|2024-03-31|10",
+            "ACCREC|AUTHORISED||Tui Ltd|2024-03-31|20")));
+        Assert.Equal([("Tui Ltd", 20m), ("Kea Ltd", 10m)],
+            service.BuildReceivables(unlinked, asOf).Contacts.Select(c => (c.ContactName, c.Total)));
     }
 
     [Fact]
