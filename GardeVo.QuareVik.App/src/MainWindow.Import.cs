@@ -65,14 +65,13 @@ public partial class MainWindow : Window
         {
             // Unknown or non-batch modes fall through to an empty list, so a single-file or
             // section mode passed here opens nothing.
-            var result = mode switch
+            return mode switch
             {
                 ImportWorkflowMode.BatchFolder => await PickBatchFolderAsync(cancellationToken),
                 ImportWorkflowMode.BatchManifest => await PickBatchManifestAsync(cancellationToken),
                 ImportWorkflowMode.BatchXmlFiles => await PickLooseBatchXmlFilesAsync(cancellationToken),
                 _ => []
             };
-            return result;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {

@@ -231,8 +231,7 @@ public sealed class GardeVoPartnerImportService
 
     private static HttpRequestMessage CreateRequest(HttpMethod method, string path, string accessToken)
     {
-        var request = new HttpRequestMessage(method, path) { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", accessToken), Accept = { new MediaTypeWithQualityHeaderValue("application/json") } } };
-        return request;
+        return new HttpRequestMessage(method, path) { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", accessToken), Accept = { new MediaTypeWithQualityHeaderValue("application/json") } } };
     }
 
     private static async Task VerifyManifestAsync(string root, CancellationToken cancellationToken)

@@ -525,7 +525,7 @@ public partial class MainWindowViewModel : ViewModelBase
         RecentWorkspaces.Insert(0, new RecentWorkspaceViewModel(displayName, databasePath, summary, locationText));
         // The list is capped at six entries, and the oldest are dropped from the end before
         // saving.
-        while (RecentWorkspaces.Count > 6)
+        while (RecentWorkspaces.Count > MaxRecentWorkspaces)
         {
             RecentWorkspaces.RemoveAt(RecentWorkspaces.Count - 1);
         }

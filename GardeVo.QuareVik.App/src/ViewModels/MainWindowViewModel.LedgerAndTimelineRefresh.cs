@@ -239,10 +239,9 @@ public partial class MainWindowViewModel
     {
         NarrativeTimelineEvents.Clear();
         var report = BuildNarrativeTimelineReport();
-        // Page count uses a literal 20 while the skip and take below use PageSize, so the two must
-        // stay equal or the last page and the clamp drift apart. With 41 events there are 3 pages;
-        // with 0 events Math.Max keeps 1 page so the clamp below has a valid range.
-        NarrativeTimelineTotalPages = Math.Max(1, (int)Math.Ceiling(report.Events.Count / 20d));
+        // Page count, skip and take all use PageSize. With 41 events there are 3 pages; with 0
+        // events Math.Max keeps 1 page so the clamp below has a valid range.
+        NarrativeTimelineTotalPages = Math.Max(1, (int)Math.Ceiling(report.Events.Count / (double)PageSize));
         // Clamps a page left over from a larger result set, e.g. page 5 after a filter shrinks the
         // list to 2 pages becomes page 2, before skip is computed from it.
         NarrativeTimelineCurrentPage = Math.Clamp(NarrativeTimelineCurrentPage, 1, NarrativeTimelineTotalPages);

@@ -198,7 +198,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         // Filters and sort are reset before the page is computed. Otherwise the target row could
-        // be hidden or sit on a different page than rowIndex / 20 predicts.
+        // be hidden or sit on a different page than rowIndex / PageSize predicts.
         TableFilterText = string.Empty;
         SelectedColumnFilter = string.Empty;
         ColumnFilterText = string.Empty;
@@ -206,10 +206,10 @@ public partial class MainWindowViewModel : ViewModelBase
         IsSortDescending = false;
         SortSummary = "Unsorted";
         ResetTableSectionFilters();
-        // Page size of 20 rows is assumed here, so the page is computed from the unfiltered,
-        // unsorted source order. For example, row 45 lands on page 2, which holds rows 40 to 59.
-        // This only works because every filter and sort is cleared above.
-        _currentPageIndex = rowIndex / 20;
+        // The page is computed from the unfiltered, unsorted source order. For example, row 45
+        // lands on page 2, which holds rows 40 to 59. This only works because every filter and
+        // sort is cleared above.
+        _currentPageIndex = rowIndex / PageSize;
         RefreshSelectedTable(true, false);
 
         // The row may still be missing from the preview. In that case nothing is selected, but the

@@ -124,7 +124,7 @@ public partial class MainWindowViewModel
         // a file can never be sealed with a blank password.
         ArgumentException.ThrowIfNullOrWhiteSpace(passphrase);
         var plainText = Encoding.UTF8.GetBytes(reportJson);
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(ProtectedStandaloneSaltSizeBytes);
         // AesGcm in .NET accepts only a 12-byte nonce, so the IV size constant must stay 12. A
         // fresh random IV and salt per file mean the same password never reuses a key and nonce
         // pair.
@@ -142,14 +142,14 @@ public partial class MainWindowViewModel
         // GCM output is the same length as the input, so the ciphertext buffer matches the
         // plaintext length.
         var cipherText = new byte[plainText.Length];
-        var tag = new byte[16];
+        var tag = new byte[ProtectedStandaloneTagSizeBytes];
 
         try
         {
             // The 16-byte tag matches the 128-bit tag that Web Crypto AES-GCM expects by default
             // in the viewer's decrypt call. Changing the size here makes every protected file fail
             // to unlock.
-            using var aesGcm = new AesGcm(key, 16);
+            using var aesGcm = new AesGcm(key, ProtectedStandaloneTagSizeBytes);
             aesGcm.Encrypt(iv, plainText, cipherText, tag);
             // Web Crypto decrypt takes the ciphertext with the tag appended at the end, so this
             // order (ciphertext first, then tag) is required.

@@ -532,10 +532,9 @@ public partial class MainWindowViewModel : ViewModelBase
         IsSortDescending = false;
         SortSummary = "Unsorted";
         ResetTableSectionFilters();
-        // Assumes a fixed page size of 20 rows. Row 45 lands on page index 2 (rows 40 to 59). This
-        // only lines up because the text filter, column filter, section filters and sort are
-        // cleared just above.
-        _currentPageIndex = link.RowIndex / 20;
+        // Row 45 lands on page index 2 (rows 40 to 59). This only lines up because the text
+        // filter, column filter, section filters and sort are cleared just above.
+        _currentPageIndex = link.RowIndex / PageSize;
         RefreshSelectedTable(true, false);
 
         // The refreshed page may not contain the linked row. In that case nothing is selected, but
