@@ -482,7 +482,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         "Top Customers",
                         new[] { "Customer", "Invoices", "Total Sales" },
                         SalesReportCustomers.Select(customer => PdfRow(
-                            ("Customer", PdfContactName(customer.ContactName)),
+                            ("Customer", MaskedContactName(customer.ContactName)),
                             ("Invoices", customer.InvoiceCountLabel),
                             ("Total Sales", customer.TotalSalesLabel))))
                 }),
@@ -588,7 +588,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     "Contacts",
                     new[] { "Contact", "Invoices", "Current", "1-30", "31-60", "61-90", "90+", "Total" },
                     contacts.Select(contact => PdfRow(
-                        ("Contact", PdfContactName(contact.ContactName)),
+                        ("Contact", MaskedContactName(contact.ContactName)),
                         ("Invoices", contact.InvoiceCountLabel),
                         ("Current", contact.CurrentLabel),
                         ("1-30", contact.Days30Label),

@@ -155,11 +155,11 @@ public partial class MainWindowViewModel : ViewModelBase
         return values.ToDictionary(value => value.Header, value => value.Value, StringComparer.Ordinal);
     }
 
-    private string PdfContactName(string? value)
+    private string MaskedContactName(string? value)
     {
         // Returns the raw value when personal data is shown, and also when it is null or blank, so
         // an empty contact name prints as empty instead of as the mask text.
-        return IsPiiVisible || string.IsNullOrWhiteSpace(value) ? value! : PdfMaskedValue;
+        return IsPiiVisible || string.IsNullOrWhiteSpace(value) ? value! : MaskedValue;
     }
 
     private void RefreshSalesReport()

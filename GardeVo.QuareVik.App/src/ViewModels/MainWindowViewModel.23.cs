@@ -497,7 +497,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // nested-payload summary or the truncation.
         if (!IsPiiVisible && piiColumns.Contains(header))
         {
-            return PdfMaskedValue;
+            return MaskedValue;
         }
 
         var raw = ResolveTableCellValue(row, header);

@@ -358,7 +358,7 @@ public partial class MainWindowViewModel : ViewModelBase
             : new HashSet<string>(StringComparer.Ordinal);
         return IsPiiVisible || !piiColumns.Contains(header)
             ? value
-            : PdfMaskedValue;
+            : MaskedValue;
     }
 
     private string BuildContactSubtitle(
@@ -421,7 +421,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 $"{prefix}Line4"
             }
             .Select(field => row.TryGetValue(field, out var value) && !string.IsNullOrWhiteSpace(value)
-                ? piiColumns.Contains(field) ? PdfMaskedValue : value.Trim()
+                ? piiColumns.Contains(field) ? MaskedValue : value.Trim()
                 : "")
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .ToList();

@@ -110,7 +110,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Replacement text for masked values in PDF output. Its length is fixed, so the masked output
     /// does not reveal how long the hidden value was.
     /// </summary>
-    private const string PdfMaskedValue = "******";
+    private const string MaskedValue = "******";
     private readonly NavigationItemViewModel _defaultItem;
     private readonly ReportImportService _importService;
     private readonly BatchXmlImportService _batchImportService;

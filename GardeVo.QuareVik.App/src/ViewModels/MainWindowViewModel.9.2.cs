@@ -469,7 +469,7 @@ public partial class MainWindowViewModel : ViewModelBase
             CurrentReportData.Tables.TryGetValue(sectionName, out var table) &&
             table.PiiColumns.Contains(key, StringComparer.Ordinal))
         {
-            return PdfMaskedValue;
+            return MaskedValue;
         }
 
         return Value(record, key);

@@ -57,7 +57,7 @@ public partial class MainWindowViewModel : ViewModelBase
             && CurrentReportData.Tables.TryGetValue(sectionName, out var tableData)
             && tableData.PiiColumns.Contains(key, StringComparer.Ordinal))
         {
-            return PdfMaskedValue;
+            return MaskedValue;
         }
 
         if (sectionName == "JournalLines")

@@ -56,7 +56,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Fixed at six characters, so a value replaced with it reveals nothing of the original's
     /// length.
     /// </summary>
-    private const string PdfMaskedValue = "******";
+    private const string MaskedValue = "******";
     private readonly NavigationItemViewModel _defaultItem;
     private readonly INarrativeAiStoryService _narrativeAiStoryService;
     private const string FeedbackEmailAddress = "support@vendor.example";

@@ -132,7 +132,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (!IsPiiVisible && piiColumns.Contains(header))
         {
-            return PdfMaskedValue;
+            return MaskedValue;
         }
 
         var value = ResolveTableCellValue(row, header);
@@ -354,7 +354,7 @@ public partial class MainWindowViewModel : ViewModelBase
             ResolveUserName(row));
         if (piiColumns.Contains("ContactName") || piiColumns.Contains("UserName"))
         {
-            party = PdfContactName(party);
+            party = MaskedContactName(party);
         }
         var reference = FirstNonEmpty(Value(row, "Reference"), Value(row, "PaymentRef"), Value(row, "Narration"), Value(row, "Summary"), Value(row, "Description"));
         var date = FirstNonEmpty(Value(row, "Date"), Value(row, "JournalDate"), Value(row, "CreatedDateUTC"), Value(row, "CreatedDateUtc"), Value(row, "UpdatedDateUtc"));

@@ -27,7 +27,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
             .Select(field => row.TryGetValue(field, out var value)
                 && !string.IsNullOrWhiteSpace(value)
-                    ? (piiColumns.Contains(field) ? PdfMaskedValue : value.Trim())
+                    ? (piiColumns.Contains(field) ? MaskedValue : value.Trim())
                     : "")
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .ToList();

@@ -627,8 +627,8 @@ public partial class MainWindowViewModel : ViewModelBase
         HashSet<string> piiColumns = CurrentReportData.Tables.TryGetValue("Contacts", out GardeVo.QuareVik.Core.TableData contacts)
             ? contacts.PiiColumns.ToHashSet(StringComparer.Ordinal)
             : new HashSet<string>(StringComparer.Ordinal);
-        // Values in PII columns are replaced by PdfMaskedValue unless IsPiiVisible is set.
-        return IsPiiVisible || !piiColumns.Contains(header) ? value : PdfMaskedValue;
+        // Values in PII columns are replaced by MaskedValue unless IsPiiVisible is set.
+        return IsPiiVisible || !piiColumns.Contains(header) ? value : MaskedValue;
     }
 
     private string BuildContactSubtitle(IReadOnlyDictionary<string, string>? contact)

@@ -197,7 +197,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         "Top Customers",
                         ["Customer", "Invoices", "Total Sales"],
                         SalesReportCustomers.Select(customer => PdfRow(
-                            ("Customer", PdfContactName(customer.ContactName)),
+                            ("Customer", MaskedContactName(customer.ContactName)),
                             ("Invoices", customer.InvoiceCountLabel),
                             ("Total Sales", customer.TotalSalesLabel))))
                 ]),
@@ -303,7 +303,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     "Contacts",
                     ["Contact", "Invoices", "Current", "1-30", "31-60", "61-90", "90+", "Total"],
                     contacts.Select(contact => PdfRow(
-                        ("Contact", PdfContactName(contact.ContactName)),
+                        ("Contact", MaskedContactName(contact.ContactName)),
                         ("Invoices", contact.InvoiceCountLabel),
                         ("Current", contact.CurrentLabel),
                         ("1-30", contact.Days30Label),
@@ -443,9 +443,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Masks only non-blank names while PII is hidden. Null or whitespace names pass through
     /// unchanged.
     /// </summary>
-    private string PdfContactName(string? value)
+    private string MaskedContactName(string? value)
     {
-        return !IsPiiVisible && !string.IsNullOrWhiteSpace(value) ? PdfMaskedValue : value;
+        return !IsPiiVisible && !string.IsNullOrWhiteSpace(value) ? MaskedValue : value;
     }
 
     private void RefreshSalesReport()
