@@ -274,7 +274,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var title = BuildRecordDetailTitle(sectionName, row, 0);
         var recordType = DesignedRecordType(sectionName, row);
         var status = FirstNonEmpty(Value(row, "Status"), Value(row, "ContactStatus"), Value(row, "OrganisationStatus"), Value(row, "TaxRateStatus"), "-");
-        var subtitle = DesignedRecordSubtitle(sectionName, row);
+        var subtitle = DesignedRecordSubtitle(sectionName, row, piiColumns);
         var primaryAmount = DesignedPrimaryAmount(sectionName, row, currency);
         var accountMap = BuildAccountCodeNameMap();
         var heroFacts = BuildDesignedHeroFacts(sectionName, row, piiColumns, accountMap);
@@ -341,12 +341,9 @@ public partial class MainWindowViewModel : ViewModelBase
         };
     }
 
-    private string DesignedRecordSubtitle(string sectionName, IReadOnlyDictionary<string, string> row)
+    private string DesignedRecordSubtitle(string sectionName, IReadOnlyDictionary<string, string> row, IReadOnlySet<string> piiColumns)
     {
         // The section's PII set is applied, so the party name is masked while PII is hidden.
-        var piiColumns = CurrentReportData.Tables.TryGetValue(sectionName, out var table)
-            ? table.PiiColumns.ToHashSet(StringComparer.Ordinal)
-            : new HashSet<string>(StringComparer.Ordinal);
         var party = FirstNonEmpty(
             FormatDesignedField(sectionName, row, "ContactName", piiColumns),
             ResolveContactName(row),
