@@ -76,7 +76,7 @@ public sealed class SecureGardeVoTokenStore(string? directory)
         return Task.CompletedTask;
     }
 
-    private static async Task WriteOwnerOnlyAsync(string path, byte[] content, CancellationToken cancellationToken)
+    internal static async Task WriteOwnerOnlyAsync(string path, byte[] content, CancellationToken cancellationToken)
     {
         var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;

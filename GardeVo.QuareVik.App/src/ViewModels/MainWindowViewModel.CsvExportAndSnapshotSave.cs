@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GardeVo.QuareVik.App.Services;
@@ -187,9 +188,9 @@ public partial class MainWindowViewModel : ViewModelBase
         // The passphrase is the hex form of random bytes, so its length is twice
         // ProtectedStandaloneKeySizeBytes; for example 32 bytes give 64 hex characters.
         var passphrase = Convert.ToHexString(RandomNumberGenerator.GetBytes(ProtectedStandaloneKeySizeBytes));
-        // The key file is written before the database is created, so a failure after this point
-        // can leave a key file beside a missing or partial database.
-        await File.WriteAllTextAsync(keyPath, passphrase, cancellationToken).ConfigureAwait(false);
+        // The key file, readable by its owner only, is written before the database is created, so
+        // a failure after this point can leave a key file beside a missing or partial database.
+        await SecureGardeVoTokenStore.WriteOwnerOnlyAsync(keyPath, Encoding.UTF8.GetBytes(passphrase), cancellationToken).ConfigureAwait(false);
 
         await using var store = await EncryptedWorkspaceStore.CreateAsync(
             databasePath,

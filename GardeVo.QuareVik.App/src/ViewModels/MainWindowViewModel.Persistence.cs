@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -79,9 +80,9 @@ public partial class MainWindowViewModel
         // Each random byte becomes two hex characters, so the passphrase is twice
         // ProtectedStandaloneKeySizeBytes long.
         var passphrase = Convert.ToHexString(RandomNumberGenerator.GetBytes(ProtectedStandaloneKeySizeBytes));
-        // The key file is written before the store is created, so the database never exists
-        // without its key beside it.
-        await File.WriteAllTextAsync(keyFilePath, passphrase, cancellationToken).ConfigureAwait(false);
+        // The key file, readable by its owner only, is written before the store is created, so
+        // the database never exists without its key beside it.
+        await SecureGardeVoTokenStore.WriteOwnerOnlyAsync(keyFilePath, Encoding.UTF8.GetBytes(passphrase), cancellationToken).ConfigureAwait(false);
 
         // The block disposes the store before the result is returned.
         await using (var store = await EncryptedWorkspaceStore.CreateAsync(databasePath, passphrase, metadata, cancellationToken).ConfigureAwait(false))

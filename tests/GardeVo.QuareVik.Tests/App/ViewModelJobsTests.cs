@@ -71,6 +71,8 @@ public sealed class ViewModelJobsTests : IDisposable
         Assert.True(viewModel.CurrentReportData.TableCount > 0);
         Assert.Equal("QuareVik Demo Workspace", viewModel.WorkspaceName);
         Assert.Single(Directory.GetFiles(Path.Combine(_root, "Workspaces"), "workspace.quarevik.sqlite", SearchOption.AllDirectories));
+        var keyPath = Assert.Single(Directory.GetFiles(Path.Combine(_root, "Workspaces"), "workspace.key", SearchOption.AllDirectories));
+        if (!OperatingSystem.IsWindows()) Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(keyPath));
     }
 
     [Fact]
